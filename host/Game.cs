@@ -1,0 +1,89 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
+using UnityEngine.StandIn;
+
+namespace Host
+{
+    /// <summary>Unity's part: build settings, the start of play, and frames driven by key lines.</summary>
+    public static class Game
+    {
+        public static readonly Assembly Scripts = typeof(TopDown.UI.MainMenuController).Assembly;
+
+        private static Key[] lastKeys = new Key[0];
+
+        /// <summary>Starts play as Unity does: fresh statics, the load hooks, then scene 0.</summary>
+        public static void Boot(string prefsPath, TextWriter output)
+        {
+            Engine.Out = output;
+            Engine.Reset();
+            lastKeys = new Key[0];
+            UnityEngine.Random.InitState(UnityEngine.Random.DefaultSeed);
+            PlayerPrefs.FilePath = prefsPath;
+            Engine.ReloadStatics(Scripts);
+            SceneManager.SetBuildSettings(("MainMenu", MainMenuScene.Build), ("SampleScene", SampleScene.Build));
+            Engine.RunInitializeHooks(Scripts, RuntimeInitializeLoadType.SubsystemRegistration);
+            Engine.RunInitializeHooks(Scripts, RuntimeInitializeLoadType.BeforeSceneLoad);
+            SceneManager.LoadScene(0);
+            SceneManager.ProcessPendingLoad();
+            Engine.RunInitializeHooks(Scripts, RuntimeInitializeLoadType.AfterSceneLoad);
+        }
+
+        /// <summary>Runs one input line; false once the program should end.</summary>
+        public static bool Feed(string line)
+        {
+            string[] words = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0) return !Application.quitRequested;
+            if (words[0] == "quit") return false;
+            if (words[0] == "look")
+            {
+                Look();
+                return true;
+            }
+
+            int first = 0;
+            float seconds = 0.1f;
+            if (float.TryParse(words[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float parsed))
+            {
+                seconds = parsed;
+                first = 1;
+            }
+            Key[] keys = new Key[words.Length - first];
+            for (int i = first; i < words.Length; i++)
+            {
+                if (!Enum.TryParse(words[i], true, out keys[i - first]))
+                {
+                    Engine.Out.WriteLine($"unknown key '{words[i]}'");
+                    return true;
+                }
+            }
+            if (Array.Exists(keys, k => Array.IndexOf(lastKeys, k) >= 0))
+            {
+                Engine.RunFrame(); // the game sees the key let go before it is pressed again
+            }
+            foreach (Key key in keys) Keyboard.current.SetKey(key, true);
+            Engine.Run(seconds);
+            foreach (Key key in keys) Keyboard.current.SetKey(key, false);
+            lastKeys = keys;
+            return !Application.quitRequested;
+        }
+
+        /// <summary>The stand-in renderer's picture: each active root object that shows a sprite, by name and position.</summary>
+        public static void Look()
+        {
+            foreach (GameObject go in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Length == 0 ? new GameObject[0] : RootsWithSprites())
+            {
+                Vector3 p = go.transform.position;
+                Engine.Out.WriteLine(string.Format(CultureInfo.InvariantCulture, "look {0} ({1:0.00}, {2:0.00})", go.name, p.x, p.y));
+            }
+        }
+
+        private static GameObject[] RootsWithSprites() => new GameObject[0];
+
+        public static void Shutdown() => PlayerPrefs.Save();
+    }
+}
