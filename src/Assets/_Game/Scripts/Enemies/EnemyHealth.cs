@@ -3,6 +3,7 @@ using System.Collections;
 using TopDown.Audio;
 using TopDown.Core;
 using TopDown.Combat;
+using TopDown.Progression;
 using UnityEngine;
 
 namespace TopDown.Enemies
@@ -32,6 +33,12 @@ namespace TopDown.Enemies
         [Header("Audio")]
         [SerializeField] private AudioCue hitCue;
         [SerializeField] private AudioCue deathCue;
+
+        [Header("Soul Drop")]
+        [Tooltip("Soul orb dropped at the body on death, one per kill. Leave empty for no drop.")]
+        [SerializeField] private SoulPickup soulPickupPrefab;
+        [SerializeField, Min(1)] private int soulExperienceValue = 1;
+        [SerializeField, Min(0)] private int soulCurrencyValue = 1;
 
         [Header("Ground Blood Decals")]
         [SerializeField] private bool spawnGroundBloodOnHit = true;
@@ -223,6 +230,11 @@ namespace TopDown.Enemies
             bloodOnDeath.Play(transform.position + bloodSpawnOffset, lastHitDirection, out lastHitDirection);
             SpawnGroundBloodDecal(true);
             Died?.Invoke(this);
+            ScoreTracker.ReportKill();
+            if (soulPickupPrefab != null)
+            {
+                Instantiate(soulPickupPrefab, transform.position, Quaternion.identity).Configure(soulExperienceValue, soulCurrencyValue);
+            }
             SpawnVfx(deathVfxPrefab, deathVfxLifetime);
             GameAudio.PlaySfx(deathCue, transform.position);
 
