@@ -75,14 +75,14 @@ namespace Host
         /// <summary>The stand-in renderer's picture: each active root object that shows a sprite, by name and position.</summary>
         public static void Look()
         {
-            foreach (GameObject go in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Length == 0 ? new GameObject[0] : RootsWithSprites())
+            foreach (SpriteRenderer renderer in UnityEngine.Object.FindObjectsByType<SpriteRenderer>(FindObjectsSortMode.None))
             {
-                Vector3 p = go.transform.position;
-                Engine.Out.WriteLine(string.Format(CultureInfo.InvariantCulture, "look {0} ({1:0.00}, {2:0.00})", go.name, p.x, p.y));
+                Transform root = renderer.transform.root;
+                if (root != renderer.transform || !renderer.enabled) continue;
+                Vector3 p = root.position;
+                Engine.Out.WriteLine(string.Format(CultureInfo.InvariantCulture, "look {0} ({1:0.00}, {2:0.00})", root.name, p.x, p.y));
             }
         }
-
-        private static GameObject[] RootsWithSprites() => new GameObject[0];
 
         public static void Shutdown() => PlayerPrefs.Save();
     }

@@ -1,13 +1,36 @@
+using System;
+using System.Reflection;
+using TopDown.Core;
+using TopDown.Progression;
+using TopDown.Spawning;
+using TopDown.UI;
 using UnityEngine;
+using UnityEngine.StandIn;
+using static Host.Placeholders;
 
 namespace Host
 {
-    /// <summary>Scene 1, SampleScene: the arena. For now only its camera.</summary>
+    /// <summary>Scene 1, SampleScene: the arena with its camera, the player, the run's HUD and the wave spawner.</summary>
     public static class SampleScene
     {
         public static void Build()
         {
-            CreateCamera();
+            NameLayers();
+            Camera camera = CreateCamera();
+            camera.gameObject.AddComponent<HitStopAndCameraShake2D>();
+            Player.Build(Vector3.zero);
+
+            new GameObject("Score Tracker").AddComponent<ScoreTracker>();
+            new GameObject("Score HUD").AddComponent<ScoreHud>();
+            new GameObject("Combo HUD").AddComponent<ComboHud>();
+
+            SoulPickup soul = Enemies.SoulPrefab();
+            GameObject spawner = new GameObject("Wave Spawner");
+            spawner.AddComponent<WaveSpawner>()
+                .Set("enemyPool", Pool((Enemies.Chaser(soul), 1, 1f)))
+                .Set("spawnPoints", SpawnPoints(spawner.transform))
+                .Set("gameplayCamera", camera)
+                .Set("spawnBlockLayers", Mask(PlayerLayer, EnemyLayer));
         }
 
         public static Camera CreateCamera()
@@ -18,6 +41,36 @@ namespace Host
             camera.orthographic = true;
             camera.orthographicSize = 6f;
             return camera;
+        }
+
+        /// <summary>The spawner's weighted pool: (prefab, unlock wave, weight) entries of its private EnemySpawnDefinition type.</summary>
+        public static Array Pool(params (GameObject prefab, int unlockWave, float weight)[] entries)
+        {
+            Type type = typeof(WaveSpawner).GetNestedType("EnemySpawnDefinition", BindingFlags.NonPublic);
+            Array pool = Array.CreateInstance(type, entries.Length);
+            for (int i = 0; i < entries.Length; i++)
+            {
+                pool.SetValue(Activator.CreateInstance(type, true)
+                    .Set("id", entries[i].prefab.name)
+                    .Set("prefab", entries[i].prefab)
+                    .Set("unlockWave", entries[i].unlockWave)
+                    .Set("baseWeight", entries[i].weight), i);
+            }
+            return pool;
+        }
+
+        /// <summary>Twelve points around the arena's edge, outside the camera's view.</summary>
+        private static Transform[] SpawnPoints(Transform parent)
+        {
+            Transform[] points = new Transform[12];
+            for (int i = 0; i < points.Length; i++)
+            {
+                float angle = i * Mathf.PI * 2f / points.Length;
+                points[i] = new GameObject($"Spawn Point {i + 1}").transform;
+                points[i].SetParent(parent, false);
+                points[i].position = new Vector3(Mathf.Cos(angle) * 13f, Mathf.Sin(angle) * 8.5f, 0f);
+            }
+            return points;
         }
     }
 }

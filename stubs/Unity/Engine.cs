@@ -119,6 +119,14 @@ namespace UnityEngine.StandIn
 
         internal static void Register(GameObject go) => gameObjects.Add(go);
 
+        /// <summary>A prefab template: an object that gets no messages and that Find* does not see, for Instantiate to copy.</summary>
+        public static GameObject CreatePrefab(string name)
+        {
+            GameObject prefab = new GameObject(name);
+            prefab.isPrefab = true;
+            return prefab;
+        }
+
         internal static IEnumerable<GameObject> LiveGameObjects()
         {
             foreach (GameObject go in gameObjects.ToArray())

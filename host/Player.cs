@@ -1,0 +1,106 @@
+using TopDown.Audio;
+using TopDown.Combat;
+using TopDown.Core;
+using TopDown.Progression;
+using TopDown.UI;
+using UnityEngine;
+using UnityEngine.StandIn;
+using static Host.Placeholders;
+
+namespace Host
+{
+    /// <summary>The player of SampleScene, with its animator controller and its attack prefabs.</summary>
+    public static class Player
+    {
+        public static GameObject Build(Vector3 position)
+        {
+            GameObject player = new GameObject("Player") { tag = "Player", layer = PlayerLayer };
+            player.transform.position = position;
+            Rigidbody2D body = player.AddComponent<Rigidbody2D>();
+            body.bodyType = RigidbodyType2D.Kinematic;
+            body.freezeRotation = true;
+            player.AddComponent<CapsuleCollider2D>().size = new Vector2(0.5f, 0.8f);
+            AddSprite(player, "Player", 10);
+            player.AddComponent<Animator>().runtimeAnimatorController = Controller();
+
+            player.AddComponent<PlayerController>()
+                .Set("moveAction", Stick("Move", "w", "s", "a", "d"))
+                .Set("runAction", Button("Run", "leftShift"));
+            player.AddComponent<PlayerAnimationController>();
+            player.AddComponent<PlayerActionGate>();
+
+            Transform crosshair = new GameObject("Crosshair").transform;
+            crosshair.SetParent(player.transform, false);
+            AddSprite(crosshair.gameObject, "Crosshair", 20);
+            LineRenderer aimGuide = new GameObject("Aim Guide").AddComponent<LineRenderer>();
+            aimGuide.transform.SetParent(player.transform, false);
+
+            player.AddComponent<PlayerCombat>()
+                .Set("slashAction", Button("Slash", "j"))
+                .Set("shurikenAction", Button("Shuriken", "k"))
+                .Set("aimAction", Stick("Aim", "upArrow", "downArrow", "leftArrow", "rightArrow"))
+                .Set("shurikenPrefab", ShurikenPrefab())
+                .Set("shurikenHitLayers", Mask(EnemyLayer))
+                .Set("shurikenThrowCue", Cue("Shuriken Throw"))
+                .Set("crosshairTransform", crosshair)
+                .Set("aimGuideLine", aimGuide);
+            player.AddComponent<PlayerAttackAnimationEvents>()
+                .Set("slashHitboxPrefab", SlashHitboxPrefab())
+                .Set("enemyLayers", Mask(EnemyLayer))
+                .Set("swordSwingCue", Cue("Sword Swing"));
+
+            player.AddComponent<OneHitHealth>()
+                .Set("hitMode", OneHitHealth.HitMode.Lives)
+                .Set("maxLives", 3)
+                .Set("deathBehaviour", OneHitHealth.DeathBehaviour.ReloadScene)
+                .Set("reloadDelaySeconds", 2f)
+                .Set("hitCue", Cue("Player Hit"))
+                .Set("deathCue", Cue("Player Death"));
+            player.AddComponent<PlayerDeathHandler>();
+            player.AddComponent<PlayerLivesHud>();
+            player.AddComponent<FootstepAudio>().Set("footstepCue", Cue("Footstep"));
+            player.AddComponent<PlayerExperience>();
+            player.AddComponent<PlayerUpgrades>();
+            return player;
+        }
+
+        /// <summary>The parameters PlayerAnimationController drives, and the sword-slash clip whose events open and close the hitbox.</summary>
+        private static RuntimeAnimatorController Controller()
+        {
+            RuntimeAnimatorController controller = new RuntimeAnimatorController("Player")
+                .AddState("Idle_BT")
+                .AddParameter("MoveX", AnimatorControllerParameterType.Float)
+                .AddParameter("MoveY", AnimatorControllerParameterType.Float)
+                .AddParameter("Speed", AnimatorControllerParameterType.Float)
+                .AddParameter("IsMoving", AnimatorControllerParameterType.Bool)
+                .AddParameter("IsRunning", AnimatorControllerParameterType.Bool)
+                .AddParameter("AttackVariant", AnimatorControllerParameterType.Int)
+                .AddTriggerClip("Attack", "Attack", 0.35f, (0.05f, "AnimationEvent_SpawnSlashHitbox"), (0.25f, "AnimationEvent_EndSlashHitbox"))
+                .AddTriggerClip("Death", "Death", 0.65f);
+            return controller;
+        }
+
+        private static SlashHitbox SlashHitboxPrefab()
+        {
+            GameObject prefab = Engine.CreatePrefab("SlashHitbox");
+            prefab.layer = PlayerAttackLayer;
+            BoxCollider2D box = prefab.AddComponent<BoxCollider2D>();
+            box.size = new Vector2(1.1f, 1.3f);
+            box.isTrigger = true;
+            prefab.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
+            return prefab.AddComponent<SlashHitbox>().Set("impactCue", Cue("Slash Impact"));
+        }
+
+        private static ShurikenProjectile ShurikenPrefab()
+        {
+            GameObject prefab = Engine.CreatePrefab("Shuriken");
+            prefab.layer = PlayerAttackLayer;
+            prefab.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
+            CircleCollider2D circle = prefab.AddComponent<CircleCollider2D>();
+            circle.radius = 0.15f;
+            circle.isTrigger = true;
+            AddSprite(prefab, "Shuriken", 15);
+            return prefab.AddComponent<ShurikenProjectile>();
+        }
+    }
+}
