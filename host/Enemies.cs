@@ -8,12 +8,14 @@ using static Host.Placeholders;
 namespace Host
 {
     /// <summary>SampleScene's enemy prefab templates and the soul orb they drop.</summary>
-    public static class Enemies
+    public static partial class Enemies
     {
         public static GameObject Chaser(SoulPickup soul)
         {
             GameObject prefab = Body("Chaser", 0.35f, soul);
-            prefab.AddComponent<EnemySimpleChase>().Set("playerLayers", Mask(PlayerLayer));
+            prefab.GetComponent<EnemyHealth>().Set("maxHealth", 2);
+            EnemySimpleChase chase = prefab.AddComponent<EnemySimpleChase>().Set("playerLayers", Mask(PlayerLayer));
+            ArenaEffects.ShurikenFinisher(prefab, chase);
             prefab.AddComponent<OverheadHealthBar>();
             return prefab;
         }
@@ -32,6 +34,7 @@ namespace Host
                 .Set("soulPickupPrefab", soul)
                 .Set("hitCue", Cue(name + " Hit"))
                 .Set("deathCue", Cue(name + " Death"));
+            ArenaEffects.Enemy(prefab);
             return prefab;
         }
 

@@ -15,6 +15,7 @@ namespace Host
         public const int EnemyProjectileLayer = 9;
         public const int ObstacleLayer = 10;
         public const int PickupLayer = 11;
+        public const int GrassLayer = 12;
 
         public static LayerMask Mask(params int[] layers)
         {
@@ -32,6 +33,7 @@ namespace Host
             LayerMask.SetLayerName(EnemyProjectileLayer, "EnemyProjectile");
             LayerMask.SetLayerName(ObstacleLayer, "Obstacle");
             LayerMask.SetLayerName(PickupLayer, "Pickup");
+            LayerMask.SetLayerName(GrassLayer, "Grass");
         }
 
         /// <summary>A blank (white) square sprite of 32 pixels per unit.</summary>

@@ -46,7 +46,7 @@ namespace Host
                 .Set("aimGuideLine", aimGuide);
             player.AddComponent<PlayerAttackAnimationEvents>()
                 .Set("slashHitboxPrefab", SlashHitboxPrefab())
-                .Set("enemyLayers", Mask(EnemyLayer))
+                .Set("enemyLayers", Mask(EnemyLayer, GrassLayer))
                 .Set("swordSwingCue", Cue("Sword Swing"));
 
             player.AddComponent<OneHitHealth>()
@@ -61,6 +61,7 @@ namespace Host
             player.AddComponent<FootstepAudio>().Set("footstepCue", Cue("Footstep"));
             player.AddComponent<PlayerExperience>();
             player.AddComponent<PlayerUpgrades>();
+            ArenaEffects.Player(player);
             return player;
         }
 
@@ -85,7 +86,7 @@ namespace Host
             GameObject prefab = Engine.CreatePrefab("SlashHitbox");
             prefab.layer = PlayerAttackLayer;
             BoxCollider2D box = prefab.AddComponent<BoxCollider2D>();
-            box.size = new Vector2(1.1f, 1.3f);
+            box.size = new Vector2(1.6f, 1.8f);
             box.isTrigger = true;
             prefab.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
             return prefab.AddComponent<SlashHitbox>().Set("impactCue", Cue("Slash Impact"));

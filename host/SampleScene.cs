@@ -18,7 +18,8 @@ namespace Host
             NameLayers();
             Camera camera = CreateCamera();
             camera.gameObject.AddComponent<HitStopAndCameraShake2D>();
-            Player.Build(Vector3.zero);
+            GameObject player = Player.Build(Vector3.zero);
+            ArenaEffects.Build();
 
             new GameObject("Score Tracker").AddComponent<ScoreTracker>();
             new GameObject("Score HUD").AddComponent<ScoreHud>();
@@ -27,10 +28,15 @@ namespace Host
             SoulPickup soul = Enemies.SoulPrefab();
             GameObject spawner = new GameObject("Wave Spawner");
             spawner.AddComponent<WaveSpawner>()
-                .Set("enemyPool", Pool((Enemies.Chaser(soul), 1, 1f)))
+                .Set("enemyPool", Pool((Enemies.Chaser(soul), 1, 1f), (Enemies.Swordsman(soul), 2, 0.8f), (Enemies.Turret(soul), 3, 0.5f),
+                    (Enemies.GhostShooter(soul), 4, 0.7f), (Enemies.ShadowDuelist(soul, squad: true), 5, 0.6f)))
+                .Set("minibossPrefab", Enemies.AshenRonin(soul))
+                .Set("shadowDuelistPrefab", Enemies.ShadowDuelist(soul, squad: false))
+                .Set("bossPrefab", Enemies.ShadowBoss(soul))
                 .Set("spawnPoints", SpawnPoints(spawner.transform))
                 .Set("gameplayCamera", camera)
                 .Set("spawnBlockLayers", Mask(PlayerLayer, EnemyLayer));
+            RunObjects.Build(player, spawner.GetComponent<WaveSpawner>());
         }
 
         public static Camera CreateCamera()

@@ -335,6 +335,7 @@ namespace TopDown.Combat
                 OneHitHealth oneHitHealth => !oneHitHealth.IsDead,
                 EnemySwordsmanDuelist swordsman => swordsman.IsVulnerable,
                 EnemyTurretShooter turret => turret.CanBeDestroyedByHit,
+                EnemyHealth enemyHealth => enemyHealth.CanReceiveDamageNow && enemyHealth.WillDieFromNextHit,
                 _ => false
             };
         }
