@@ -63,10 +63,9 @@ namespace Host
                 .Set("behavioursToDisable", behavioursToDisable);
         }
 
-        /// <summary>A variant of an enemy prefab whose blue turns to the target hue through the palette-swap shader.</summary>
-        public static GameObject PaletteVariant(GameObject prefab, string name, float targetHue)
+        /// <summary>Makes a prefab a palette variant of its kind: its blue turns to the target hue through the palette-swap shader.</summary>
+        public static GameObject PaletteVariant(GameObject prefab, float targetHue)
         {
-            prefab.name = name;
             prefab.GetComponent<SpriteRenderer>().sharedMaterial = new Material(Shader.Find("TopDown/SpritePaletteSwap"));
             prefab.AddComponent<SpritePaletteSwapApplier>().Set("targetHue", targetHue);
             return prefab;

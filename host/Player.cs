@@ -19,7 +19,8 @@ namespace Host
             Rigidbody2D body = player.AddComponent<Rigidbody2D>();
             body.bodyType = RigidbodyType2D.Kinematic;
             body.freezeRotation = true;
-            player.AddComponent<CapsuleCollider2D>().size = new Vector2(0.5f, 0.8f);
+            CapsuleCollider2D hurtbox = player.AddComponent<CapsuleCollider2D>();
+            hurtbox.size = new Vector2(0.5f, 0.8f);
             AddSprite(player, "Player", 10);
             player.AddComponent<Animator>().runtimeAnimatorController = Controller();
 
@@ -49,6 +50,23 @@ namespace Host
                 .Set("enemyLayers", Mask(EnemyLayer, GrassLayer))
                 .Set("swordSwingCue", Cue("Sword Swing"));
 
+            player.AddComponent<PlayerDodgeRoll>()
+                .Set("dodgeAction", Button("Dodge", "space"))
+                .Set("hurtboxCollider", hurtbox)
+                .Set("dodgeCue", Cue("Dodge"));
+            player.AddComponent<PlayerParry>()
+                .Set("parryAction", Button("Parry", "l"))
+                .Set("projectileLayers", Mask(EnemyProjectileLayer))
+                .Set("meleeAttackLayers", Mask(EnemyAttackLayer))
+                .Set("deflectedProjectileHitLayers", Mask(EnemyLayer))
+                .Set("blockStanceCue", Cue("Block Stance"))
+                .Set("parryCue", Cue("Parry"));
+            player.AddComponent<PlayerDodgeCounter>()
+                .Set("enemyLayers", Mask(EnemyLayer))
+                .Set("incomingAttackLayers", Mask(EnemyAttackLayer, EnemyProjectileLayer))
+                .Set("counterCue", Cue("Counter"))
+                .Set("counterStrikeCue", Cue("Counter Strike"));
+
             player.AddComponent<OneHitHealth>()
                 .Set("hitMode", OneHitHealth.HitMode.Lives)
                 .Set("maxLives", 3)
@@ -76,6 +94,9 @@ namespace Host
                 .AddParameter("IsMoving", AnimatorControllerParameterType.Bool)
                 .AddParameter("IsRunning", AnimatorControllerParameterType.Bool)
                 .AddParameter("AttackVariant", AnimatorControllerParameterType.Int)
+                .AddTriggerClip("Evade", "Evade", 0.16f)
+                .AddTriggerClip("Parry", "Parry", 0.24f)
+                .AddTriggerClip("Counter", "Counter", 0.3f)
                 .AddTriggerClip("Attack", "Attack", 0.35f, (0.05f, "AnimationEvent_SpawnSlashHitbox"), (0.25f, "AnimationEvent_EndSlashHitbox"))
                 .AddTriggerClip("Death", "Death", 0.65f);
             return controller;

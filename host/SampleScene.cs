@@ -32,7 +32,7 @@ namespace Host
                     (Enemies.GhostShooter(soul), 4, 0.7f), (Enemies.ShadowDuelist(soul, squad: true), 5, 0.6f)))
                 .Set("minibossPrefab", Enemies.AshenRonin(soul))
                 .Set("shadowDuelistPrefab", Enemies.ShadowDuelist(soul, squad: false))
-                .Set("bossPrefab", Enemies.ShadowBoss(soul))
+                .Set("bossPrefab", ArenaEffects.PaletteVariant(Enemies.ShadowBoss(soul), 0f))
                 .Set("spawnPoints", SpawnPoints(spawner.transform))
                 .Set("gameplayCamera", camera)
                 .Set("spawnBlockLayers", Mask(PlayerLayer, EnemyLayer));

@@ -331,6 +331,9 @@ namespace UnityEngine.StandIn
             return found;
         }
 
+        /// <summary>The value-type statics as their initialisers first left them (.NET runs a type initialiser only once).</summary>
+        private static readonly Dictionary<FieldInfo, object> initialStatics = new Dictionary<FieldInfo, object>();
+
         /// <summary>Re-runs the static initialisers of an assembly's types, as Unity's domain reload does on entering play.</summary>
         public static void ReloadStatics(Assembly assembly)
         {
@@ -339,7 +342,12 @@ namespace UnityEngine.StandIn
                 if (type.IsGenericTypeDefinition) continue;
                 foreach (FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (!field.IsLiteral && !field.IsInitOnly) field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
+                    if (field.IsLiteral || field.IsInitOnly) continue;
+                    if (!initialStatics.TryGetValue(field, out object initial))
+                    {
+                        initialStatics[field] = initial = field.FieldType.IsValueType ? field.GetValue(null) : null;
+                    }
+                    field.SetValue(null, initial);
                 }
                 type.TypeInitializer?.Invoke(null, null);
             }

@@ -27,12 +27,13 @@ namespace UnityEngine
             Physics2D.Register(this);
         }
 
-        /// <summary>The body's position: its transform's x and y. Setting it moves the transform now.</summary>
+        /// <summary>The body's position: its transform's x and y. Setting it moves the transform now (a teleport: a pending MovePosition is dropped).</summary>
         public Vector2 position
         {
             get => transform.position;
             set
             {
+                hasPendingMove = false;
                 Transform t = transform;
                 t.position = new Vector3(value.x, value.y, t.position.z);
             }
@@ -123,7 +124,7 @@ namespace UnityEngine
             if (hasPendingMove)
             {
                 hasPendingMove = false;
-                position = pendingMove;
+                transform.position = new Vector3(pendingMove.x, pendingMove.y, transform.position.z);
             }
             else if (velocity.x != 0f || velocity.y != 0f)
             {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using TopDown.Combat;
 using TopDown.Core;
 using TopDown.Enemies;
-using TopDown.Spawning;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
@@ -14,29 +13,21 @@ namespace TopDown.Tests
     /// <summary>The arena's player jobs, played through SampleScene with the spawner stopped and chasers placed by hand.</summary>
     public class ArenaTests : IDisposable
     {
-        private readonly Session session = new Session();
+        private readonly Arena arena = new Arena();
+        private readonly Session session;
         private readonly GameObject player;
-        private readonly GameObject chaserPrefab;
 
         public ArenaTests()
         {
-            session.Feed("0.1 enter", "0.05");
-            WaveSpawner spawner = Object.FindFirstObjectByType<WaveSpawner>();
-            chaserPrefab = (GameObject)SerializedFields.Get(((Array)SerializedFields.Get(spawner, "enemyPool")).GetValue(0), "prefab");
-            spawner.gameObject.SetActive(false);
-            foreach (EnemyHealth enemy in Object.FindObjectsByType<EnemyHealth>(FindObjectsSortMode.None))
-            {
-                Object.Destroy(enemy.gameObject);
-            }
-            player = GameObject.FindGameObjectWithTag("Player");
-            session.Feed("0.05");
+            session = arena.Session;
+            player = arena.Player;
         }
 
-        public void Dispose() => session.Dispose();
+        public void Dispose() => arena.Dispose();
 
         private EnemyHealth PlaceChaser(Vector2 offset, bool chasing = false)
         {
-            GameObject chaser = Object.Instantiate(chaserPrefab, player.transform.position + (Vector3)offset, Quaternion.identity);
+            GameObject chaser = arena.Place(arena.PoolPrefab(0), offset);
             chaser.GetComponent<EnemySimpleChase>().enabled = chasing;
             return chaser.GetComponent<EnemyHealth>();
         }
