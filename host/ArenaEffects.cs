@@ -63,6 +63,22 @@ namespace Host
                 .Set("behavioursToDisable", behavioursToDisable);
         }
 
+        /// <summary>The tell, phase-change and vulnerable flashes that the shadow duelist and the Ashen Ronin keep glued to themselves.</summary>
+        public static GameObject AttachedVfx(GameObject prefab)
+        {
+            string[] fields = prefab.TryGetComponent(out EnemyShadowDuelist duelist)
+                ? new[] { "slashTellVfxPrefab", "projectileTellVfxPrefab", "perilousTellVfxPrefab", "iaidoTellVfxPrefab", "vulnerableVfxPrefab", "phaseChangeVfxPrefab" }
+                : new[] { "phaseChangeVfxPrefab", "dashTellVfxPrefab" };
+            Component enemy = duelist != null ? duelist : prefab.GetComponent<EnemyMinibossRonin>();
+            foreach (string field in fields)
+            {
+                GameObject flash = Engine.CreatePrefab(prefab.name + " " + field.Replace("VfxPrefab", ""));
+                AddSprite(flash, flash.name, 12);
+                enemy.Set(field, flash);
+            }
+            return prefab;
+        }
+
         /// <summary>Makes a prefab a palette variant of its kind: its blue turns to the target hue through the palette-swap shader.</summary>
         public static GameObject PaletteVariant(GameObject prefab, float targetHue)
         {

@@ -30,9 +30,9 @@ namespace Host
             spawner.AddComponent<WaveSpawner>()
                 .Set("enemyPool", Pool((Enemies.Chaser(soul), 1, 1f), (Enemies.Swordsman(soul), 2, 0.8f), (Enemies.Turret(soul), 3, 0.5f),
                     (Enemies.GhostShooter(soul), 4, 0.7f), (Enemies.ShadowDuelist(soul, squad: true), 5, 0.6f)))
-                .Set("minibossPrefab", Enemies.AshenRonin(soul))
-                .Set("shadowDuelistPrefab", Enemies.ShadowDuelist(soul, squad: false))
-                .Set("bossPrefab", ArenaEffects.PaletteVariant(Enemies.ShadowBoss(soul), 0f))
+                .Set("minibossPrefab", ArenaEffects.AttachedVfx(Enemies.AshenRonin(soul)))
+                .Set("shadowDuelistPrefab", ArenaEffects.AttachedVfx(Enemies.ShadowDuelist(soul, squad: false)))
+                .Set("bossPrefab", ArenaEffects.PaletteVariant(ArenaEffects.AttachedVfx(Enemies.ShadowBoss(soul)), 0f))
                 .Set("spawnPoints", SpawnPoints(spawner.transform))
                 .Set("gameplayCamera", camera)
                 .Set("spawnBlockLayers", Mask(PlayerLayer, EnemyLayer));

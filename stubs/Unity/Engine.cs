@@ -342,7 +342,17 @@ namespace UnityEngine.StandIn
                 if (type.IsGenericTypeDefinition) continue;
                 foreach (FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (field.IsLiteral || field.IsInitOnly) continue;
+                    if (field.IsLiteral) continue;
+                    if (field.IsInitOnly)
+                    {
+                        // A readonly registry can't be replaced: emptying one that started empty gives the fresh one a reload would.
+                        if (field.GetValue(null) is System.Collections.ICollection registry && !(registry is Array))
+                        {
+                            if (!initialStatics.ContainsKey(field)) initialStatics[field] = registry.Count == 0;
+                            if ((bool)initialStatics[field]) registry.GetType().GetMethod("Clear", Type.EmptyTypes)?.Invoke(registry, null);
+                        }
+                        continue;
+                    }
                     if (!initialStatics.TryGetValue(field, out object initial))
                     {
                         initialStatics[field] = initial = field.FieldType.IsValueType ? field.GetValue(null) : null;

@@ -5,110 +5,168 @@ using TopDown.Core;
 using TopDown.DebugTools;
 using TopDown.Enemies;
 using TopDown.Environment;
-using TopDown.Spawning;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
-using Xunit.Abstractions;
 using Object = UnityEngine.Object;
 
 namespace TopDown.Tests
 {
-    /// <summary>The arena's effects, played through SampleScene with the spawner stopped and enemies placed by hand.</summary>
+    /// <summary>The arena's effects, grass, sorting, outline, palette, play area and debug tools, played through SampleScene.</summary>
     public class EffectsTests : IDisposable
     {
-        private readonly Session session = new Session();
+        private readonly Arena arena = new Arena();
         private readonly GameObject player;
-        private readonly WaveSpawner spawner;
-        private readonly ITestOutputHelper log;
 
-        public EffectsTests(ITestOutputHelper log)
-        {
-            this.log = log;
-            session.Feed("0.1 enter", "0.05");
-            spawner = Object.FindFirstObjectByType<WaveSpawner>();
-            spawner.gameObject.SetActive(false);
-            foreach (EnemyHealth enemy in Object.FindObjectsByType<EnemyHealth>(FindObjectsSortMode.None))
-            {
-                Object.Destroy(enemy.gameObject);
-            }
-            player = GameObject.FindGameObjectWithTag("Player");
-            session.Feed("0.05");
-        }
+        public EffectsTests() => player = arena.Player;
 
-        public void Dispose() => session.Dispose();
+        public void Dispose() => arena.Dispose();
 
         private static T[] All<T>() where T : Object => Object.FindObjectsByType<T>(FindObjectsSortMode.None);
 
-        private EnemyHealth Place(Vector2 offset, int prefabIndex = 0, bool moving = false)
+        private EnemyHealth Chaser(Vector2 offset, bool chasing = false)
         {
-            var prefab = (GameObject)SerializedFields.Get(((Array)SerializedFields.Get(spawner, "enemyPool")).GetValue(prefabIndex), "prefab");
-            GameObject enemy = Object.Instantiate(prefab, player.transform.position + (Vector3)offset, Quaternion.identity);
-            if (enemy.TryGetComponent(out EnemySimpleChase chase)) chase.enabled = moving;
-            return enemy.GetComponent<EnemyHealth>();
+            GameObject chaser = arena.Place(arena.PoolPrefab(0), offset);
+            chaser.GetComponent<EnemySimpleChase>().enabled = chasing;
+            return chaser.GetComponent<EnemyHealth>();
         }
 
         [Fact]
         public void HitsPlayPooledBloodSplatsAndLayDecalsThatDryFadeAndStayUnderTheCap()
         {
-            Place(new Vector2(0f, -2.2f));
-            session.Feed("0.05 j", "0.05");
+            Chaser(new Vector2(0f, -2.2f));
+            arena.Feed("0.05 j", "0.05");
             SpriteSheetVfx splat = All<SpriteSheetVfx>().Single();
             Assert.Equal("VfxPool", splat.transform.parent.name);
             BloodGroundDecal[] first = All<BloodGroundDecal>();
-            Assert.Equal(3, first.Length);
+            Assert.InRange(first.Length, 3, 5); // the stain and its spray of drops
             SpriteRenderer stain = first[0].GetComponent<SpriteRenderer>();
             Color fresh = stain.color;
-            session.Feed("0.5");
+            arena.Feed("0.5");
             Assert.False(splat.gameObject.activeSelf); // its frames played, it went back to the pool
             Assert.True(stain.color.r < fresh.r && stain.color.g > fresh.g); // drying to brown
 
             OneHitHealth health = player.GetComponent<OneHitHealth>()
                 .Set("maxActiveGroundBloodDecals", 2).Set("groundBloodMinLifetime", 2f).Set("groundBloodMaxLifetime", 2f).Set("groundBloodFadeDuration", 1f);
-            Place(new Vector2(0.6f, 0f), moving: true);
-            session.Feed("0.2");
+            Chaser(new Vector2(0.6f, 0f), chasing: true);
+            arena.Feed("0.2");
             Assert.Equal(2, health.CurrentLives);
             Assert.Single(All<SpriteSheetVfx>());
             BloodGroundDecal[] last = All<BloodGroundDecal>();
             Assert.Equal(2, last.Length);
             Assert.All(first, decal => Assert.True(decal == null)); // the oldest went first
-            session.Feed("1.5");
+            arena.Feed("1.5");
             Assert.All(last, decal => Assert.True(decal.GetComponent<SpriteRenderer>().color.a < fresh.a * 0.8f));
-            session.Feed("0.5");
+            arena.Feed("0.5");
             Assert.Empty(All<BloodGroundDecal>());
         }
 
         [Fact]
         public void ASlashKillCutsTheBodyInTwoFadingHalvesAndAShurikenKillPlaysTheFinisher()
         {
-            session.Feed("0.1 w d", "0.2"); // facing up-right: the cut is diagonal
-            EnemyHealth chaser = Place(new Vector2(1.8f, 1.8f));
+            arena.Feed("0.1 w d", "0.2"); // facing up-right: the cut is diagonal
+            EnemyHealth chaser = Chaser(new Vector2(1.8f, 1.8f));
             chaser.ApplyDamage(1);
-            session.Feed("0.05 j", "0.05");
+            arena.Feed("0.05 j", "0.05");
             Assert.True(chaser == null);
             SamuraiSlicePieceMotion[] halves = All<SamuraiSlicePieceMotion>();
             Assert.Equal(2, halves.Length);
             Texture2D upper = halves[0].GetComponent<SpriteRenderer>().sprite.texture, lower = halves[1].GetComponent<SpriteRenderer>().sprite.texture;
             Assert.Equal((1f, 0f), (upper.GetPixel(0, 31).a, upper.GetPixel(31, 0).a));
             Assert.Equal((0f, 1f), (lower.GetPixel(0, 31).a, lower.GetPixel(31, 0).a));
-            session.Feed("0.4");
+            arena.Feed("0.4");
             Assert.True(Vector3.Distance(halves[0].transform.position, halves[1].transform.position) > 0.3f);
             Assert.All(halves, half => Assert.InRange(half.GetComponent<SpriteRenderer>().color.a, 0.1f, 0.9f));
-            session.Feed("0.5");
+            arena.Feed("0.5");
             Assert.Empty(All<SamuraiSlicePieceMotion>());
 
-            chaser = Place(new Vector2(2.2f, 2.2f));
+            chaser = Chaser(new Vector2(2.2f, 2.2f));
             chaser.ApplyDamage(1);
             Vector3 start = chaser.transform.position, diedAt = start;
             chaser.Died += dead => diedAt = dead.transform.position;
-            session.Feed("0.35 k");
+            arena.Feed("0.35 k");
             Assert.True(chaser == null);
             Assert.InRange(Vector3.Distance(start, diedAt), 0.4f, 0.5f); // knocked back along the throw, then killed
             Assert.Empty(All<SamuraiSlicePieceMotion>());
             Func<bool> burst = () => All<SpriteRenderer>().Any(r => r.name == "Shuriken Finisher(Clone)");
             Assert.True(burst());
-            session.Feed("1.3");
+            arena.Feed("1.3");
             Assert.False(burst());
+        }
+
+        [Fact]
+        public void AHitThatDoesNotKillNeitherCutsNorFinishesAndUnreadableOrStraightCutsStillSplitTheSprite()
+        {
+            arena.Feed("0.1 d", "0.2");
+            EnemyHealth chaser = Chaser(new Vector2(2.2f, 0f));
+            arena.Feed("0.05 k", "0.3");
+            Assert.Equal(1, chaser.CurrentHealth);
+            Assert.DoesNotContain(All<SpriteRenderer>(), r => r.name == "Shuriken Finisher(Clone)");
+            chaser.transform.position = player.transform.position + new Vector3(1.6f, 0f, 0f);
+            chaser.GetComponent<SpriteRenderer>().sprite.texture.Apply(false, true); // no longer readable
+            arena.Feed("0.05 j", "0.05");
+            Rect[] halves = All<SamuraiSlicePieceMotion>().Select(half => half.GetComponent<SpriteRenderer>().sprite.rect).ToArray();
+            Assert.Equal(new[] { new Rect(0f, 0f, 32f, 16f), new Rect(0f, 16f, 32f, 16f) }, halves); // a horizontal swing cuts across
+
+            arena.Feed("0.1 w d", "0.9");
+            chaser = Chaser(new Vector2(1.8f, 1.8f));
+            arena.Feed("0.05 j", "0.05");
+            Assert.Equal(1, chaser.CurrentHealth);
+            Assert.Empty(All<SamuraiSlicePieceMotion>());
+            arena.Feed("0.5");
+            chaser.transform.position = player.transform.position + new Vector3(1.8f, 1.8f, 0f);
+            arena.Feed("0.05 j", "0.05");
+            Texture2D upper = All<SamuraiSlicePieceMotion>()[0].GetComponent<SpriteRenderer>().sprite.texture;
+            Assert.Equal((1f, 0f), (upper.GetPixel(0, 31).a, upper.GetPixel(31, 0).a)); // read back through a render texture
+        }
+
+        [Fact]
+        public void TheBossLeavesFadingAfterImagesItsFlashesFollowItAndASeveredArmArcsBouncesDripsAndFades()
+        {
+            GameObject boss = arena.Place(arena.SpawnerPrefab("bossPrefab"), new Vector2(3f, 0f));
+            EnemyHealth health = boss.GetComponent<EnemyHealth>();
+            arena.Feed("0.02");
+            health.ApplyCounterDamage(7, Vector2.right); // phase 2: its phase flash, then its special attacks
+            FollowTransformLifetime flash = All<FollowTransformLifetime>().Single();
+            bool followed = true;
+            Assert.True(arena.RunUntil(() =>
+            {
+                followed &= flash == null || flash.transform.position == boss.transform.position;
+                return All<AfterImageGhost>().Length > 0;
+            }, 10f));
+            Assert.True(followed);
+            AfterImageGhost ghost = All<AfterImageGhost>().First();
+            SpriteRenderer image = ghost.GetComponent<SpriteRenderer>();
+            float alpha = image.color.a;
+            arena.Feed("0.15");
+            Assert.True(image.color.a < alpha);
+            arena.Feed("0.7");
+            Assert.True(ghost == null && flash == null);
+
+            health.ApplyCounterDamage(health.CurrentHealth - 1, Vector2.right);
+            DismemberedPart arm = All<DismemberedPart>().Single();
+            health.ApplyCounterDamage(1, Vector2.right); // the head flies too, and the boss stops fighting
+            float Height() => (float)SerializedFields.Get(arm, "height");
+            float start = Height(), top = start, last = start;
+            int landings = 0;
+            bool dripped = false;
+            Assert.True(arena.RunUntil(() =>
+            {
+                top = Mathf.Max(top, Height());
+                landings += last > 0f && Height() == 0f ? 1 : 0;
+                last = Height();
+                dripped |= All<BloodTrailDroplet>().Length > 0;
+                return (bool)SerializedFields.Get(arm, "landed");
+            }, 3f));
+            Assert.True(top > start + 0.3f && dripped);
+            Assert.Equal(2, landings); // one bounce, then it rests
+            Vector3 rest = arm.transform.position;
+            arena.Feed("8.5");
+            Assert.Equal(rest, arm.transform.position);
+            Assert.Empty(All<BloodTrailDroplet>());
+            Assert.InRange(arm.GetComponent<SpriteRenderer>().color.a, 0.1f, 0.9f);
+            arena.Feed("2");
+            Assert.True(arm == null);
         }
 
         [Fact]
@@ -118,23 +176,23 @@ namespace TopDown.Tests
             CuttableGrass[] otherPatch = All<CuttableGrass>().Except(patch).ToArray();
             Transform Visual(CuttableGrass blade) => blade.transform.Find("Grass Visual");
             Quaternion swayed = Visual(patch[0]).localRotation;
-            session.Feed("0.3");
+            arena.Feed("0.3");
             Assert.NotEqual(swayed, Visual(patch[0]).localRotation);
 
-            session.Feed("0.55 d s"); // into the patch
+            arena.Feed("0.55 d s"); // into the patch
             Assert.Contains(patch, blade => !blade.WantsWind); // bent under the player, out of the wind
             Assert.All(otherPatch, blade => Assert.True(blade.WantsWind));
-            session.Feed("0.3 w a", "0.3", "0.02 d s"); // back out, facing it again
+            arena.Feed("0.3 w a", "0.3", "0.02 d s"); // back out, facing it again
             Assert.All(patch, blade => Assert.True(blade.WantsWind));
 
-            session.Feed("0.05 j", "0.05");
+            arena.Feed("0.05 j", "0.05");
             CutGrassPieceMotion[] tops = All<CutGrassPieceMotion>();
             Assert.Equal(patch.Length, tops.Length);
             Assert.All(patch, blade => Assert.False(blade.GetComponent<Collider2D>().enabled));
             Vector3 start = tops[0].transform.position;
-            session.Feed("0.4");
+            arena.Feed("0.4");
             Assert.True(tops[0].transform.position.y < start.y && tops[0].GetComponent<SpriteRenderer>().color.a < 0.5f);
-            session.Feed("0.3");
+            arena.Feed("0.3");
             Assert.Empty(All<CutGrassPieceMotion>());
             Assert.All(patch, blade => Assert.Equal(8f, Visual(blade).GetComponent<SpriteRenderer>().sprite.rect.height)); // the stub stays
         }
@@ -147,10 +205,10 @@ namespace TopDown.Tests
             SpriteRenderer stone = lantern.GetComponent<SpriteRenderer>(), top = lantern.Find("Stone Lantern Top").GetComponent<SpriteRenderer>();
             SpriteRenderer shadow = lantern.Find("Stone Lantern Shadow").GetComponent<SpriteRenderer>();
             Assert.Equal((9750, 9751, 9752), (shadow.sortingOrder, stone.sortingOrder, top.sortingOrder)); // their own order kept
-            SpriteRenderer chaser = Place(new Vector2(-3f, 1.5f)).GetComponent<SpriteRenderer>();
-            session.Feed("0.05");
+            SpriteRenderer chaser = Chaser(new Vector2(-3f, 1.5f)).GetComponent<SpriteRenderer>();
+            arena.Feed("0.05");
             Assert.Equal((10000, 9850), (body.sortingOrder, chaser.sortingOrder));
-            session.Feed("0.6 w"); // the player walks up past the lantern and goes behind it
+            arena.Feed("0.6 w"); // the player walks up past the lantern and goes behind it
             Assert.True(body.sortingOrder < stone.sortingOrder && chaser.sortingOrder > stone.sortingOrder);
 
             Assert.Equal(("TopDown/SpriteStencilWrite", 1f), (body.sharedMaterial.shader.name, body.sharedMaterial.GetFloat("_StencilRef")));
@@ -160,17 +218,17 @@ namespace TopDown.Tests
             Assert.Equal(("TopDown/SpriteOccludedOutline", 30000), (outline.sharedMaterial.shader.name, outline.sortingOrder));
             body.sprite = Host.Placeholders.BlankSprite("Player Run 1"); // as the animator would
             body.flipX = true;
-            session.Feed("0.05");
+            arena.Feed("0.05");
             Assert.Equal((body.sprite, true), (outline.sprite, outline.flipX));
             body.enabled = false;
-            session.Feed("0.05");
+            arena.Feed("0.05");
             Assert.False(outline.enabled);
         }
 
         [Fact]
         public void TheBossVariantWritesItsHueSwapToItsRenderer()
         {
-            SpriteRenderer Spawn(string field) => Object.Instantiate((GameObject)SerializedFields.Get(spawner, field), new Vector3(6f, 6f, 0f), Quaternion.identity).GetComponent<SpriteRenderer>();
+            SpriteRenderer Spawn(string field) => arena.Place(arena.SpawnerPrefab(field), new Vector2(6f, 6f)).GetComponent<SpriteRenderer>();
             SpriteRenderer boss = Spawn("bossPrefab"), duelist = Spawn("shadowDuelistPrefab");
             var block = new MaterialPropertyBlock();
             boss.GetPropertyBlock(block);
@@ -181,24 +239,69 @@ namespace TopDown.Tests
         }
 
         [Fact]
-        public void F1ShowsTheCombatOverlayAroundTheActiveSlashAndPPausesTimeAndAudio()
+        public void ThePlayAreaKeepsChasersAndTheShadowDuelistsDashInsideTheArena()
         {
-            CombatDebugOverlay overlay = All<CombatDebugOverlay>().Single();
+            Assert.Equal(new Rect(-14f, -9.5f, 28f, 19f), PlayArea.Bounds);
+            arena.Feed("1.64 d leftShift"); // out past the east wall
+            Transform chaser = Chaser(new Vector2(-6f, 0f), chasing: true).transform;
+            GameObject boss = arena.Place(arena.SpawnerPrefab("bossPrefab"), new Vector2(-2.6f, 0f));
+            SpriteAfterImage dash = boss.GetComponent<SpriteAfterImage>();
+            arena.Feed("0.02");
+            boss.GetComponent<EnemyHealth>().ApplyCounterDamage(7, Vector2.right); // phase 2: its dashing specials
+            float farthest = 0f;
+            bool dashed = false;
+            Assert.True(arena.RunUntil(() =>
+            {
+                farthest = Mathf.Max(farthest, boss.transform.position.x);
+                dashed |= dash.IsEmitting;
+                return dashed && !dash.IsEmitting;
+            }, 6f));
+            Assert.Equal(13.5f, farthest, 3); // the wall less its inset, though it dashed at a player beyond it
+            Assert.Equal(13.5f, chaser.position.x, 3);
+        }
+
+        [Fact]
+        public void AnInsetWiderThanTheArenaCollapsesOntoItsMiddleAndWithoutBoundsNothingIsClamped()
+        {
+            Assert.Equal(new Vector2(3f, 0f), PlayArea.Clamp(new Vector2(3f, 12f), 10f)); // 19 high: no room left in y
+            PlayArea.Clear();
+            Assert.Equal(new Vector2(30f, 12f), PlayArea.Clamp(new Vector2(30f, 12f), 0.5f));
+            GameObject area = All<PlayAreaBounds>().Single().gameObject;
+            area.SetActive(false);
+            area.SetActive(true);
+            Assert.Equal(new Vector2(13.5f, 9f), PlayArea.Clamp(new Vector2(30f, 12f), 0.5f));
+        }
+
+        [Fact]
+        public void F1ShowsTheCombatOverlayAroundTheDodgeCounterAndSlashHitboxesAndPPausesTheGame()
+        {
+            Transform overlay = All<CombatDebugOverlay>().Single().transform;
             LineRenderer[] Lines() => overlay.GetComponentsInChildren<LineRenderer>().Where(line => line.enabled).ToArray();
-            void Dump(string t) { log.WriteLine(t + ": " + string.Join(" | ", Lines().Select(l => $"{l.name} n={l.positionCount} c={l.startColor} p0={l.GetPosition(0)}"))); }
-            Dump("start");
-            session.Feed("0.05 f1");
-            Dump("f1");
-            Place(new Vector2(0f, -2.2f));
-            Host.Game.Feed("0.05 j");
-            for (int i = 0; i < 12; i++) { Engine.RunFrame(); Dump("frame " + i); }
-            session.Feed("0.05 f1");
-            Dump("f1 off");
-            string before = session.Feed("0.05 p");
-            log.WriteLine($"{Time.timeScale} {AudioListener.pause}");
-            string paused = session.Feed("2");
-            string after = session.Feed("0.05 p", "1.5");
-            log.WriteLine($"{Time.timeScale} {AudioListener.pause}\n{before}\n--\n{paused}\n--\n{after}");
+            Assert.Empty(Lines());
+            arena.Feed("0.05 f1");
+            Assert.Equal(new[] { 40, 4 }, Lines().Select(line => line.positionCount)); // the counter's ghost ring, the dodge hurtbox
+            Chaser(new Vector2(0f, -2.2f));
+            arena.Feed("0.05 j", "0.02");
+            Bounds box = SlashHitbox.ActiveHitboxes.Single().ClashCollider.bounds;
+            LineRenderer slash = Lines().Last();
+            Assert.Equal(new Color(0.4f, 1f, 0.4f, 0.95f), slash.startColor);
+            Vector3[] corners = Enumerable.Range(0, slash.positionCount).Select(slash.GetPosition).ToArray();
+            Assert.Equal(box.min.x, corners.Min(c => c.x), 3);
+            Assert.Equal(box.max.y, corners.Max(c => c.y), 3);
+            arena.Feed("0.05 f1");
+            Assert.Empty(Lines());
+
+            arena.Spawner.gameObject.SetActive(true); // its clock drives the boss countdown
+            Assert.Contains("ui Objective Text: Boss:", arena.Feed("1.1"));
+            arena.Feed("0.05 p");
+            Assert.Equal((0f, true), (Time.timeScale, AudioListener.pause));
+            Assert.DoesNotContain("Objective Text", arena.Feed("2"));
+            arena.Feed("0.05 p");
+            Assert.Equal((1f, false), (Time.timeScale, AudioListener.pause));
+            Assert.Contains("ui Objective Text: Boss:", arena.Feed("1.1"));
+            arena.Feed("0.05 p");
+            overlay.gameObject.SetActive(false); // the tools go while they hold the pause
+            Assert.Equal((1f, false), (Time.timeScale, AudioListener.pause));
         }
     }
 }

@@ -22,21 +22,19 @@ namespace TopDown.Tests
         public void WavesGrowAtAShrinkingIntervalOutOfViewWaitForTheKillsAndTheBossArrivesAtItsTime()
         {
             using var session = new Session();
-            var cleared = new List<int>();
+            var cleared = new List<(int Wave, float Time)>();
             string shown = Play(session, spawner =>
             {
-                Stationary(spawner);
-                spawner.Set("bossSpawnTimeSeconds", 12f);
-                spawner.WaveCleared += cleared.Add;
-            }); // the first enemy came with the scene, 5 frames ago
-            Assert.Contains("ui Objective Text: Boss: 00:12", shown);
+                Stationary(spawner).Set("bossSpawnTimeSeconds", 15f);
+                spawner.WaveCleared += wave => cleared.Add((wave, Time.time));
+                Object.FindFirstObjectByType<UpgradeRewardController>().Set("rewardEveryNWaves", 2);
+            });
+            Assert.Contains("ui Objective Text: Boss: 00:15", shown);
             WaveSpawner waves = Spawner;
-            Assert.Equal((1, 1), (waves.CurrentWave, Enemies.Length));
-            session.Feed("0.8");
-            Assert.Single(Enemies);
-            session.Feed("0.05"); // 0.9 s
-            Assert.Equal(2, Enemies.Length);
-            session.Feed("0.9", "3");
+            Assert.Equal((1, 1), (waves.CurrentWave, Enemies.Length)); // the first came with the scene
+            float[] spawned = SpawnTimes(2);
+            Assert.Equal(0.9f, spawned[1] - spawned[0], 0.02f);
+            session.Feed("3");
             Assert.Equal(3, Enemies.Length); // 3 + 2(1 - 1)
             Vector3 player = PlayerObject.transform.position;
             foreach (EnemyHealth enemy in Enemies)
@@ -50,25 +48,25 @@ namespace TopDown.Tests
             session.Feed("1");
             Assert.Empty(cleared);
             Kill(Enemies);
-            string cards = session.Feed("0.1");
-            Assert.Equal(new[] { 1 }, cleared);
-            Assert.Contains("ui Title: CHOOSE AN UPGRADE", cards); // every cleared wave offers cards
-            session.Feed("0.1 enter");
-            session.Feed("1.1");
-            Assert.Empty(Enemies);
-            session.Feed("0.1"); // 1.25 s after the clear
-            Assert.Equal((2, 1), (waves.CurrentWave, Enemies.Length));
-            session.Feed("3.3");
-            Assert.Equal(4, Enemies.Length); // 0.84 s apart
             session.Feed("0.1");
+            Assert.Equal(1, cleared.Single().Wave);
+            Assert.Equal(1f, Time.timeScale); // cards every second wave
+            spawned = SpawnTimes(5);
+            Assert.Equal(2, waves.CurrentWave);
+            Assert.Equal(1.25f, spawned[0] - cleared[0].Time, 0.02f);
+            Assert.All(spawned.Skip(1).Zip(spawned, (next, last) => next - last), gap => Assert.Equal(0.84f, gap, 0.02f));
+            session.Feed("2");
             Assert.Equal(5, Enemies.Length);
-            session.Feed("1");
-            Assert.Equal(5, Enemies.Length);
+            Kill(Enemies);
+            Assert.Contains("ui Title: CHOOSE AN UPGRADE", session.Feed("0.1"));
+            Assert.Equal(2, cleared[1].Wave);
+            session.Feed("0.1 enter");
 
-            string boss = session.Feed("0.8");
-            Assert.Contains("ui Objective Text: ¡BOSS!", boss);
-            Assert.True(waves.HasActiveBoss);
-            Assert.Equal(6, Enemies.Length);
+            Assert.False(waves.HasActiveBoss);
+            int mark = session.Output.Length;
+            RunUntil(() => waves.HasActiveBoss);
+            Assert.Equal(15f, Time.timeSinceLevelLoad, 0.05f);
+            Assert.Contains("ui Objective Text: ¡BOSS!", session.Output.Substring(mark));
         }
 
         [Fact]
@@ -77,15 +75,7 @@ namespace TopDown.Tests
             using var session = new Session();
             Play(session, spawner =>
             {
-                GameObject chaser = Stationary(spawner);
-                spawner.Set("spawnMode", Enum.Parse(typeof(WaveSpawner).GetNestedType("SpawnMode", BindingFlags.NonPublic), "TimedArena"));
-                foreach (string field in new[] { "minibossPrefab", "shadowDuelistPrefab" })
-                {
-                    if (SerializedFields.Get(spawner, field) == null)
-                    {
-                        spawner.Set(field, chaser);
-                    }
-                }
+                Stationary(spawner).Set("spawnMode", TimedArena);
             });
             PlayerObject.GetComponent<OneHitHealth>().BeginTemporaryInvulnerability(600f);
             WaveSpawner arena = Spawner;
@@ -134,8 +124,7 @@ namespace TopDown.Tests
             using var session = new Session();
             string shown = Play(session, spawner =>
             {
-                Stationary(spawner);
-                spawner.Set("spawnMode", Enum.Parse(typeof(WaveSpawner).GetNestedType("SpawnMode", BindingFlags.NonPublic), "TimedArena"))
+                Stationary(spawner).Set("spawnMode", TimedArena)
                     .Set("arenaDurationSeconds", 60f)
                     .Set("bossSpawnTimeSeconds", 70f);
             });
@@ -177,59 +166,187 @@ namespace TopDown.Tests
         [Fact]
         public void OrbsPopOutAreDrawnInAndCollectedIntoXpLevelsAndBankedSoulsOrFadeAway()
         {
-            using var session = new Session();
-            GameObject chaser = null;
-            Play(session, spawner => chaser = ChaserPrefab(spawner.Set("autoStart", false)));
-            Kill(new[] { Object.Instantiate(chaser, new Vector3(8f, 0f, 0f), Quaternion.identity).GetComponent<EnemyHealth>() });
+            using var arena = new Arena();
+            Slay(arena, new Vector2(8f, 0f));
             SoulPickup far = Object.FindFirstObjectByType<SoulPickup>();
             float dropped = Time.time;
-            session.Feed("1");
+            arena.Feed("1");
             Assert.InRange(Vector2.Distance(far.transform.position, new Vector2(8f, 0f)), 0.2f, 0.45f); // popped out, out of reach
 
-            Kill(new[] { Object.Instantiate(chaser, new Vector3(1.5f, 0f, 0f), Quaternion.identity).GetComponent<EnemyHealth>() });
-            session.Feed("1");
+            Slay(arena, new Vector2(1.5f, 0f));
+            arena.Feed("1");
             Assert.Single(Object.FindObjectsByType<SoulPickup>(FindObjectsSortMode.None)); // drawn in and collected
             Assert.Equal(1, MetaProgress.Souls);
             Assert.Equal(0.2f, Object.FindObjectsByType<UnityEngine.UI.Image>(FindObjectsSortMode.None).Single(i => i.name == "XP Fill").fillAmount, 4);
 
             for (int i = 0; i < 4; i++)
             {
-                Kill(new[] { Object.Instantiate(chaser, new Vector3(0f, 1f + i * 0.3f, 0f), Quaternion.identity).GetComponent<EnemyHealth>() });
+                Slay(arena, new Vector2(0f, 1f + i * 0.3f));
             }
-            string leveled = session.Feed("1");
-            Assert.Contains("ui Level Text: Lv. 2", leveled);
+            Assert.Contains("ui Level Text: Lv. 2", arena.Feed("1"));
             Assert.Equal(5, MetaProgress.Souls);
-            session.Feed("0.1 enter"); // the level-up's card
+            arena.Feed("0.1 enter"); // the level-up's card
 
-            RunUntil(() => far.GetComponent<SpriteRenderer>().color.a < 1f, 30f);
+            arena.RunUntil(() => far.GetComponent<SpriteRenderer>().color.a < 1f, 30f);
             Assert.Equal(23.5f, Time.time - dropped, 0.05f); // fades over the last 1.5 s of its 25
-            RunUntil(() => far == null);
+            arena.RunUntil(() => far == null, 2f);
             Assert.Equal(25f, Time.time - dropped, 0.05f);
 
-            var health = PlayerObject.GetComponent<OneHitHealth>();
+            var health = arena.Player.GetComponent<OneHitHealth>();
             for (int i = 0; i < 3; i++)
             {
                 health.TakeHit();
-                session.Feed("1");
+                arena.Feed("1");
             }
-            Assert.Contains("ui Souls: Souls: 5", session.Feed("0.1 enter", "0.1 escape")); // initials, then the menu
+            Assert.Contains("ui Souls: Souls: 5", arena.Feed("0.1 enter", "0.1 escape")); // initials, then the menu
         }
 
         [Fact]
         public void LevelUpsQueueCardsThatPauseTheGameAndTheChosenCardReachesThePlayer()
         {
-            using var session = new Session();
-            Play(session, spawner => spawner.Set("autoStart", false));
-            UnityEngine.Random.InitState(1);
-            PlayerObject.GetComponent<PlayerExperience>().AddExperience(13); // levels 2 and 3
-            session.Feed("0.1");
+            using var arena = new Arena();
+            UnityEngine.Random.InitState(10); // the roll is random; the seed fixes it for the test
+            arena.Player.GetComponent<PlayerExperience>().AddExperience(13); // levels 2 and 3
+            string shown = arena.Feed("0.1 d");
             Assert.Equal(0f, Time.timeScale);
-            string[] cards = CardTitles();
-            Assert.Equal(3, cards.Length);
-            System.IO.File.AppendAllText("/tmp/cards.txt", string.Join(",", cards) + "\n");
+            Assert.Contains("ui Title: CHOOSE AN UPGRADE", shown);
+            Assert.Equal(new[] { "Swift Wind", "Light Feet", "Extra Life" }, CardTitles());
+
+            UnityEngine.Random.InitState(10);
+            arena.Feed("0.1 enter");
+            Assert.Equal(0f, Time.timeScale); // the second level's cards
+            Assert.Equal(new[] { "Swift Wind", "Light Feet  (Lv. 2)", "Extra Life" }, CardTitles());
+            Assert.Contains("ui Lives Text: Vidas: 4/4", arena.Feed("0.1 leftArrow", "0.1 enter"));
+            Assert.Equal(1f, Time.timeScale);
+            Assert.Empty(CardTitles());
+
+            arena.Feed("1 d");
+            Assert.InRange(arena.Player.transform.position.x, 6.4f, 6.8f); // 12 % faster than 6 a second
+        }
+
+        [Fact]
+        public void CardsPastTheirMaxStacksBehindAnUnmetGateOrHealingAtFullLivesAreNotOffered()
+        {
+            using var arena = new Arena();
+            Color color = Color.white;
+            Object.FindFirstObjectByType<UpgradeRewardController>().Set("upgradePool", new List<UpgradeRewardController.UpgradeDefinition>
+            {
+                new UpgradeRewardController.UpgradeDefinition("Extra Life", "", UpgradeType.ExtraLife, 1f, 1f, 1, color),
+                new UpgradeRewardController.UpgradeDefinition("Heal", "", UpgradeType.Heal, 1f, 1f, 99, color),
+                new UpgradeRewardController.UpgradeDefinition("Light Feet", "", UpgradeType.MoveSpeed, 0.12f, 1f, 5, color),
+                new UpgradeRewardController.UpgradeDefinition("Determination", "", UpgradeType.Determination, 0.5f, 1f, 1, color)
+                    .WithGate(UpgradeType.ExtraLife, 1),
+                new UpgradeRewardController.UpgradeDefinition("Riposte", "", UpgradeType.ParryRiposte, 1f, 1f, 2, color)
+                    .WithGate(UpgradeType.ParryWindow, 1),
+            });
+            var health = arena.Player.GetComponent<OneHitHealth>();
+            var experience = arena.Player.GetComponent<PlayerExperience>();
+            experience.AddExperience(13);
+            arena.Feed("0.1");
+            Assert.Equal(new[] { "Extra Life", "Light Feet" }, CardTitles().OrderBy(t => t)); // no Heal at 3/3
+            Choose(arena.Session, "Extra Life");
+            Assert.Equal(new[] { "Determination", "Light Feet" }, CardTitles().OrderBy(t => t)); // its gate is open, Extra Life is at its max
+
+            Choose(arena.Session, "Determination");
+            Assert.Equal(0.5f, arena.Player.GetComponent<PlayerUpgrades>().ComboKeptOnHit);
+            health.TakeHit();
+            experience.AddExperience(11);
+            arena.Feed("0.1");
+            Assert.Equal(new[] { "Heal", "Light Feet" }, CardTitles().OrderBy(t => t));
+            Choose(arena.Session, "Heal");
+            Assert.Equal((4, 4), (health.CurrentLives, health.MaxLives));
+            Assert.Equal(1f, Time.timeScale);
+        }
+
+        [Fact]
+        public void QuickKillsRaiseTheComboWhichLapsesOrBreaksOnAHitAndTheHudShowsTheScore()
+        {
+            using var arena = new Arena();
+            for (int i = 0; i < 5; i++)
+            {
+                Slay(arena, new Vector2(8f, i));
+            }
+            string combo = arena.Feed("2.8");
+            Assert.Contains("ui Multiplier: x2\nui Kills: 5\n", combo);
+            Assert.Contains("ui ScoreLabel: SCORE: 60", combo); // 4 x 10, then 20 at x2
+            Assert.EndsWith("ui Multiplier: x1\nui Kills: \n", arena.Feed("0.3")); // 3 s without a kill
+
+            Slay(arena, new Vector2(8f, 0f));
+            Assert.Contains("ui Kills: 1", arena.Feed("0.1"));
+            arena.Place(arena.PoolPrefab(0), new Vector2(1f, 0f));
+            string hit = arena.Feed("0.5");
+            Assert.Contains("ui Lives Text: Vidas: 2/3", hit);
+            Assert.Contains("ui Kills: \n", hit);
+            Assert.Equal(70, ScoreTracker.Instance.Score);
+        }
+
+        [Fact]
+        public void LivesBoughtInTheShopJoinTheNextRun()
+        {
+            using var session = new Session("int meta.souls=25\n");
+            session.Feed("0.3 s", "0.1 enter", "0.1 enter", "0.1 escape");
+            Assert.Equal(1, MetaProgress.ExtraLivesPurchased);
+            Assert.Contains("ui Lives Text: Vidas: 4/4", Play(session));
+        }
+
+        [Fact]
+        public void DeathShowsTheScoreThenInitialsGoToTheHighlightedLeaderboardAndTheMenuListsThem()
+        {
+            using var arena = new Arena();
+            Session session = arena.Session;
+            HighScoreStore.Submit("BOB", 300);
+            HighScoreStore.Submit("ANN", 5);
+            Slay(arena, new Vector2(8f, 0f));
+            var health = arena.Player.GetComponent<OneHitHealth>();
+            float diedAt = 0f;
+            health.Died += _ => diedAt = Time.unscaledTime;
+            for (int i = 0; i < 3; i++)
+            {
+                session.Feed("1"); // past the invulnerability after a hit
+                health.TakeHit();
+            }
+            int mark = session.Output.Length;
+            RunUntil(() => Time.timeScale == 0f);
+            Assert.Equal(0.6f, Time.unscaledTime - diedAt, 0.02f);
+            string shown = session.Output.Substring(mark);
+            Assert.Contains("ui Title: GAME OVER\nui Score: SCORE: 10\nui NewHigh: NEW HIGH SCORE!", shown);
+
+            string typed = session.Feed("0.1 b", "0.1 backspace", "0.1 k", "0.1 upArrow", "0.1 rightArrow", "0.1 downArrow");
+            Assert.Contains("ui Letter_0: K\nui Letter_1: B\nui Letter_2: Z", typed.Substring(typed.LastIndexOf("ui Letter_0")));
+            string board = session.Feed("0.1 enter");
+            Assert.Contains("ui Name_2: KBZ\nui Score_2: 10\nui Rank_3: 3\nui Name_3: ANN", board);
+            Color highlight = new Color(1f, 0.85f, 0.3f, 1f);
+            Assert.Equal(new[] { false, true, false }, Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None)
+                .Where(t => t.name.StartsWith("Name_")).OrderBy(t => t.name).Select(t => t.color == highlight));
+            Assert.DoesNotContain("scene", session.Feed("3")); // paused: the player's reload waits
+
+            Assert.Contains("scene MainMenu", session.Feed("0.1 escape"));
+            Assert.Contains("ui Name_2: KBZ", session.Feed("0.1 s", "0.1 s", "0.1 enter")); // Scores
+        }
+
+        [Fact]
+        public void AScoreThatDoesNotPlaceGoesStraightToTheLeaderboardAndRRestartsTheArena()
+        {
+            using var session = new Session();
+            Play(session);
+            int mark = session.Output.Length;
+            RunUntil(() => Time.timeScale == 0f, 20f); // the chasers take the three lives
+            string shown = session.Output.Substring(mark);
+            Assert.Contains("ui Title: GAME OVER\nui Score: SCORE: 0\nui Hint: Y / Enter to restart", shown);
+            Assert.DoesNotContain("NewHigh", shown);
+            Assert.DoesNotContain("Letter_", shown);
+            Assert.Contains("ui LeaderboardTitle: HIGH SCORES", shown);
+            Assert.Empty(HighScoreStore.Entries);
+
+            string restarted = session.Feed("0.1 r");
+            Assert.Contains("scene SampleScene\n", restarted);
+            Assert.Contains("ui Lives Text: Vidas: 3/3", restarted);
+            Assert.Equal(1f, Time.timeScale);
         }
 
         // ---------------------------------------------------------------- helpers
+
+        private static readonly object TimedArena = Enum.Parse(typeof(WaveSpawner).GetNestedType("SpawnMode", BindingFlags.NonPublic), "TimedArena");
 
         private static WaveSpawner Spawner => Object.FindFirstObjectByType<WaveSpawner>();
 
@@ -260,16 +377,24 @@ namespace TopDown.Tests
         }
 
         /// <summary>Designer settings: the spawner brings only chasers, and they stand where they spawn.</summary>
-        private static GameObject Stationary(WaveSpawner spawner)
+        private static WaveSpawner Stationary(WaveSpawner spawner)
         {
             GameObject chaser = ChaserPrefab(spawner);
             chaser.GetComponent<EnemySimpleChase>().Set("moveSpeed", 0f);
-            spawner.Set("useWeightedEnemyPool", false).Set("enemyPrefab", chaser);
-            if (SerializedFields.Get(spawner, "bossPrefab") == null)
+            return spawner.Set("useWeightedEnemyPool", false).Set("enemyPrefab", chaser);
+        }
+
+        /// <summary>Runs until the given number of enemies have come, and returns the times they came.</summary>
+        private static float[] SpawnTimes(int count)
+        {
+            var times = new List<float>();
+            while (times.Count < count)
             {
-                spawner.Set("bossPrefab", chaser);
+                int alive = Enemies.Length;
+                RunUntil(() => Enemies.Length > alive);
+                times.Add(Time.time);
             }
-            return chaser;
+            return times.ToArray();
         }
 
         /// <summary>Runs frames until the condition holds, for at most the given seconds.</summary>
@@ -285,6 +410,18 @@ namespace TopDown.Tests
         private static string[] CardTitles() => Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None)
             .Where(t => t.name == "CardTitle").OrderBy(t => t.transform.parent.name).Select(t => t.text).ToArray();
 
+        /// <summary>Moves the selection from the first card to the one with the title and confirms it.</summary>
+        private static void Choose(Session session, string title)
+        {
+            int index = Array.IndexOf(CardTitles(), title);
+            Assert.True(index >= 0, title + " is not offered");
+            for (int i = 0; i < index; i++)
+            {
+                session.Feed("0.1 rightArrow");
+            }
+            session.Feed("0.1 enter");
+        }
+
         /// <summary>The rune pillar's fill, as its shader is told.</summary>
         private static float PillarFill(ArenaSealObjective seal)
         {
@@ -292,6 +429,13 @@ namespace TopDown.Tests
             var block = new MaterialPropertyBlock();
             fill.GetComponent<SpriteRenderer>().GetPropertyBlock(block);
             return block.GetFloat("_Progress");
+        }
+
+        /// <summary>Places a chaser at the offset from the player and kills it.</summary>
+        private static void Slay(Arena arena, Vector2 offset)
+        {
+            EnemyHealth chaser = arena.Place(arena.PoolPrefab(0), offset).GetComponent<EnemyHealth>();
+            Assert.True(chaser.ApplyDamage(chaser.MaxHealth));
         }
 
         private static void Kill(IEnumerable<EnemyHealth> enemies)
