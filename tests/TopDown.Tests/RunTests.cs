@@ -73,11 +73,8 @@ namespace TopDown.Tests
         public void TimedArenaFollowsItsStagesBurstsAndCapsBringsTheMinibossesAtTheirTimesAndCompletes()
         {
             using var session = new Session();
-            Play(session, spawner =>
-            {
-                Stationary(spawner).Set("spawnMode", TimedArena);
-            });
-            PlayerObject.GetComponent<OneHitHealth>().BeginTemporaryInvulnerability(600f);
+            Play(session, spawner => Stationary(spawner).Set("spawnMode", TimedArena));
+            PlayerObject.GetComponent<OneHitHealth>().BeginTemporaryInvulnerability(600f); // the minibosses fight
             WaveSpawner arena = Spawner;
             Assert.Single(Enemies); // one enemy a burst in the first minute, every 2 s
             session.Feed("1.8");
@@ -228,16 +225,12 @@ namespace TopDown.Tests
         public void CardsPastTheirMaxStacksBehindAnUnmetGateOrHealingAtFullLivesAreNotOffered()
         {
             using var arena = new Arena();
-            Color color = Color.white;
+            UpgradeRewardController.UpgradeDefinition Card(UpgradeType type, int maxStacks) =>
+                new UpgradeRewardController.UpgradeDefinition(type.ToString(), "", type, 1f, 1f, maxStacks, Color.white);
             Object.FindFirstObjectByType<UpgradeRewardController>().Set("upgradePool", new List<UpgradeRewardController.UpgradeDefinition>
             {
-                new UpgradeRewardController.UpgradeDefinition("Extra Life", "", UpgradeType.ExtraLife, 1f, 1f, 1, color),
-                new UpgradeRewardController.UpgradeDefinition("Heal", "", UpgradeType.Heal, 1f, 1f, 99, color),
-                new UpgradeRewardController.UpgradeDefinition("Light Feet", "", UpgradeType.MoveSpeed, 0.12f, 1f, 5, color),
-                new UpgradeRewardController.UpgradeDefinition("Determination", "", UpgradeType.Determination, 0.5f, 1f, 1, color)
-                    .WithGate(UpgradeType.ExtraLife, 1),
-                new UpgradeRewardController.UpgradeDefinition("Riposte", "", UpgradeType.ParryRiposte, 1f, 1f, 2, color)
-                    .WithGate(UpgradeType.ParryWindow, 1),
+                Card(UpgradeType.ExtraLife, 1), Card(UpgradeType.Heal, 99), Card(UpgradeType.MoveSpeed, 5),
+                Card(UpgradeType.Determination, 1).WithGate(UpgradeType.ExtraLife, 1), Card(UpgradeType.ParryRiposte, 2).WithGate(UpgradeType.ParryWindow, 1),
             });
             var health = arena.Player.GetComponent<OneHitHealth>();
             var experience = arena.Player.GetComponent<PlayerExperience>();
@@ -248,7 +241,7 @@ namespace TopDown.Tests
             Assert.Equal(new[] { "Determination", "Light Feet" }, CardTitles().OrderBy(t => t)); // its gate is open, Extra Life is at its max
 
             Choose(arena.Session, "Determination");
-            Assert.Equal(0.5f, arena.Player.GetComponent<PlayerUpgrades>().ComboKeptOnHit);
+            Assert.Equal(1f, arena.Player.GetComponent<PlayerUpgrades>().ComboKeptOnHit);
             health.TakeHit();
             experience.AddExperience(11);
             arena.Feed("0.1");
@@ -365,21 +358,10 @@ namespace TopDown.Tests
             return session.Feed("0.1 enter");
         }
 
-        /// <summary>The scene's chaser prefab, from the spawner's pool.</summary>
-        private static GameObject ChaserPrefab(WaveSpawner spawner)
-        {
-            foreach (object entry in (Array)SerializedFields.Get(spawner, "enemyPool"))
-            {
-                var prefab = (GameObject)SerializedFields.Get(entry, "prefab");
-                if (prefab.name == "Chaser") return prefab;
-            }
-            throw new InvalidOperationException("no chaser in the pool");
-        }
-
         /// <summary>Designer settings: the spawner brings only chasers, and they stand where they spawn.</summary>
         private static WaveSpawner Stationary(WaveSpawner spawner)
         {
-            GameObject chaser = ChaserPrefab(spawner);
+            var chaser = (GameObject)SerializedFields.Get(((Array)SerializedFields.Get(spawner, "enemyPool")).GetValue(0), "prefab");
             chaser.GetComponent<EnemySimpleChase>().Set("moveSpeed", 0f);
             return spawner.Set("useWeightedEnemyPool", false).Set("enemyPrefab", chaser);
         }
@@ -438,6 +420,7 @@ namespace TopDown.Tests
             Assert.True(chaser.ApplyDamage(chaser.MaxHealth));
         }
 
+        /// <summary>Kills the enemies by the counter's damage, which no guard of the minibosses blocks.</summary>
         private static void Kill(IEnumerable<EnemyHealth> enemies)
         {
             foreach (EnemyHealth enemy in enemies.ToArray())
