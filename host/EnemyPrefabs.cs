@@ -83,7 +83,7 @@ namespace Host
 
             GameObject melee = Child(prefab, "Melee Attack", new Vector3(0.9f, 0f, 0f));
             melee.layer = EnemyAttackLayer;
-            melee.AddComponent<BoxCollider2D>().size = new Vector2(0.9f, 0.6f);
+            melee.AddComponent<BoxCollider2D>().size = new Vector2(1.8f, 0.6f);
             EnemyParryableMeleeAttack attack = melee.AddComponent<EnemyParryableMeleeAttack>()
                 .Set("playerLayers", Mask(PlayerLayer))
                 .Set("weaponClashCue", Cue("Weapon Clash"));
@@ -130,6 +130,7 @@ namespace Host
                 .Set("slashHitboxPrefab", EnemySlashPrefab())
                 .Set("projectilePrefab", EnemyShurikenPrefab())
                 .Set("perilousLungeHitboxPrefab", UnblockableHitboxPrefab())
+                .Set("preferredDistance", 0.85f) // keeps it within slash range, as a squad's active fighter is
                 .Set("playerLayers", Mask(PlayerLayer))
                 .Set("parryableMeleeLayer", Mask(EnemyAttackLayer))
                 .Set("incomingProjectileLayers", Mask(PlayerAttackLayer))
