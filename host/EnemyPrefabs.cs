@@ -172,39 +172,21 @@ namespace Host
         /// <summary>The duelists' slash: a trigger box reaching ahead of its spawn point along its rotation.</summary>
         private static SlashHitbox EnemySlashPrefab()
         {
-            GameObject prefab = Engine.CreatePrefab("Enemy Slash");
-            prefab.layer = EnemyAttackLayer;
-            BoxCollider2D box = prefab.AddComponent<BoxCollider2D>();
-            box.size = new Vector2(0.9f, 1.1f);
-            box.offset = new Vector2(0.35f, 0f);
-            box.isTrigger = true;
-            prefab.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
-            return prefab.AddComponent<SlashHitbox>()
+            return HitboxPrefab("Enemy Slash", EnemyAttackLayer, new Vector2(0.9f, 1.1f), new Vector2(0.35f, 0f))
+                .AddComponent<SlashHitbox>()
                 .Set("enemyLayers", Mask(PlayerLayer))
                 .Set("impactCue", Cue("Enemy Slash Impact"));
         }
 
         private static EnemyUnblockableHitbox UnblockableHitboxPrefab()
         {
-            GameObject prefab = Engine.CreatePrefab("Perilous Lunge Hitbox");
-            prefab.layer = EnemyAttackLayer;
-            BoxCollider2D box = prefab.AddComponent<BoxCollider2D>();
-            box.size = new Vector2(0.9f, 0.9f);
-            box.isTrigger = true;
-            prefab.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
-            return prefab.AddComponent<EnemyUnblockableHitbox>().Set("impactCue", Cue("Perilous Impact"));
+            return HitboxPrefab("Perilous Lunge Hitbox", EnemyAttackLayer, new Vector2(0.9f, 0.9f))
+                .AddComponent<EnemyUnblockableHitbox>().Set("impactCue", Cue("Perilous Impact"));
         }
 
         private static ShurikenProjectile EnemyShurikenPrefab()
         {
-            GameObject prefab = Engine.CreatePrefab("Enemy Shuriken");
-            prefab.layer = EnemyProjectileLayer;
-            prefab.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
-            CircleCollider2D circle = prefab.AddComponent<CircleCollider2D>();
-            circle.radius = 0.15f;
-            circle.isTrigger = true;
-            AddSprite(prefab, "Enemy Shuriken", 15);
-            return prefab.AddComponent<ShurikenProjectile>().Set("hittableLayers", Mask(PlayerLayer));
+            return ShurikenPrefab("Enemy Shuriken", EnemyProjectileLayer).Set("hittableLayers", Mask(PlayerLayer));
         }
 
         /// <summary>A placeholder effect: a sprite its spawner destroys after its lifetime.</summary>

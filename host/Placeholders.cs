@@ -1,4 +1,5 @@
 using TopDown.Audio;
+using TopDown.Combat;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
@@ -55,6 +56,32 @@ namespace Host
             renderer.sprite = BlankSprite(name);
             renderer.sortingOrder = sortingOrder;
             return renderer;
+        }
+
+        /// <summary>An attack's prefab template: a kinematic body with a trigger box on the attack's layer.</summary>
+        public static GameObject HitboxPrefab(string name, int layer, Vector2 size, Vector2 offset = default)
+        {
+            GameObject prefab = Engine.CreatePrefab(name);
+            prefab.layer = layer;
+            BoxCollider2D box = prefab.AddComponent<BoxCollider2D>();
+            box.size = size;
+            box.offset = offset;
+            box.isTrigger = true;
+            prefab.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
+            return prefab;
+        }
+
+        /// <summary>A shuriken's prefab template: a kinematic body, a small trigger circle and a sprite.</summary>
+        public static ShurikenProjectile ShurikenPrefab(string name, int layer)
+        {
+            GameObject prefab = Engine.CreatePrefab(name);
+            prefab.layer = layer;
+            prefab.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
+            CircleCollider2D circle = prefab.AddComponent<CircleCollider2D>();
+            circle.radius = 0.15f;
+            circle.isTrigger = true;
+            AddSprite(prefab, name, 15);
+            return prefab.AddComponent<ShurikenProjectile>();
         }
 
         /// <summary>An audio cue with one silent placeholder clip.</summary>

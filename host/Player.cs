@@ -40,7 +40,7 @@ namespace Host
                 .Set("slashAction", Button("Slash", "j"))
                 .Set("shurikenAction", Button("Shuriken", "k"))
                 .Set("aimAction", Stick("Aim", "upArrow", "downArrow", "leftArrow", "rightArrow"))
-                .Set("shurikenPrefab", ShurikenPrefab())
+                .Set("shurikenPrefab", ShurikenPrefab("Shuriken", PlayerAttackLayer))
                 .Set("shurikenHitLayers", Mask(EnemyLayer))
                 .Set("shurikenThrowCue", Cue("Shuriken Throw"))
                 .Set("crosshairTransform", crosshair)
@@ -102,27 +102,8 @@ namespace Host
             return controller;
         }
 
-        private static SlashHitbox SlashHitboxPrefab()
-        {
-            GameObject prefab = Engine.CreatePrefab("SlashHitbox");
-            prefab.layer = PlayerAttackLayer;
-            BoxCollider2D box = prefab.AddComponent<BoxCollider2D>();
-            box.size = new Vector2(1.6f, 1.8f);
-            box.isTrigger = true;
-            prefab.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
-            return prefab.AddComponent<SlashHitbox>().Set("impactCue", Cue("Slash Impact"));
-        }
-
-        private static ShurikenProjectile ShurikenPrefab()
-        {
-            GameObject prefab = Engine.CreatePrefab("Shuriken");
-            prefab.layer = PlayerAttackLayer;
-            prefab.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
-            CircleCollider2D circle = prefab.AddComponent<CircleCollider2D>();
-            circle.radius = 0.15f;
-            circle.isTrigger = true;
-            AddSprite(prefab, "Shuriken", 15);
-            return prefab.AddComponent<ShurikenProjectile>();
-        }
+        private static SlashHitbox SlashHitboxPrefab() =>
+            HitboxPrefab("SlashHitbox", PlayerAttackLayer, new Vector2(1.6f, 1.8f))
+                .AddComponent<SlashHitbox>().Set("impactCue", Cue("Slash Impact"));
     }
 }
