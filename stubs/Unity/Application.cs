@@ -15,7 +15,6 @@ namespace UnityEngine
         public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => Engine.Out.WriteLine("error: " + message);
         public static void LogError(object message, Object context) => LogError(message);
-        public static void LogException(Exception exception) => Engine.ReportException(exception);
     }
 
     public static class Application
@@ -69,7 +68,6 @@ namespace UnityEngine
         public static void SetFloat(string key, float value) => values[key] = value;
         public static string GetString(string key, string defaultValue = "") => values.TryGetValue(key, out object v) && v is string s ? s : defaultValue;
         public static void SetString(string key, string value) => values[key] = value;
-        public static void DeleteKey(string key) => values.Remove(key);
 
         /// <summary>Writes the prefs to the file, one `type key=value` line each.</summary>
         public static void Save()

@@ -13,8 +13,6 @@ namespace UnityEngine.Audio
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
-
     /// <summary>A clip is only its length: there are no samples to hear.</summary>
     public sealed class AudioClip : Object
     {
@@ -93,9 +91,7 @@ namespace UnityEngine
         [SerializeField] private float m_SpatialBlend;
         [SerializeField] private float m_MinDistance = 1f;
         [SerializeField] private float m_MaxDistance = 500f;
-        [SerializeField] private AudioRolloffMode m_RolloffMode;
         [SerializeField] private AudioMixerGroup m_OutputAudioMixerGroup;
-        [SerializeField] private bool m_PlayOnAwake = true;
         [NonSerialized] private bool playing;
         [NonSerialized] private double playStart;
         [NonSerialized] private double oneShotsEnd = double.NegativeInfinity;
@@ -107,11 +103,7 @@ namespace UnityEngine
         public float spatialBlend { get => m_SpatialBlend; set => m_SpatialBlend = Mathf.Clamp01(value); }
         public float minDistance { get => m_MinDistance; set => m_MinDistance = Mathf.Max(0f, value); }
         public float maxDistance { get => m_MaxDistance; set => m_MaxDistance = Mathf.Max(0f, value); }
-        public AudioRolloffMode rolloffMode { get => m_RolloffMode; set => m_RolloffMode = value; }
         public AudioMixerGroup outputAudioMixerGroup { get => m_OutputAudioMixerGroup; set => m_OutputAudioMixerGroup = value; }
-
-        /// <summary>Kept only: the stand-in does not start sounds on activation.</summary>
-        public bool playOnAwake { get => m_PlayOnAwake; set => m_PlayOnAwake = value; }
 
         /// <summary>Stand-in: how many sounds Play and PlayOneShot started on this source.</summary>
         public int PlayCount { get; private set; }

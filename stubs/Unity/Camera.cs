@@ -14,11 +14,5 @@ namespace UnityEngine
             Vector3 local = Quaternion.Inverse(transform.rotation) * (position - transform.position);
             return new Vector3(0.5f + local.x / (2f * orthographicSize * aspect), 0.5f + local.y / (2f * orthographicSize), local.z);
         }
-
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            Vector3 local = new Vector3((position.x - 0.5f) * 2f * orthographicSize * aspect, (position.y - 0.5f) * 2f * orthographicSize, position.z);
-            return transform.position + transform.rotation * local;
-        }
     }
 }

@@ -91,7 +91,6 @@ namespace UnityEngine
 
         public void StopCoroutine(IEnumerator routine) => Coroutines.Stop(this, routine);
 
-        public void StopAllCoroutines() => Coroutines.StopAll(this);
     }
 
     public class ScriptableObject : Object

@@ -275,12 +275,12 @@ namespace UnityEngine.StandIn
             c.destroyed = true;
         }
 
-        /// <summary>Destroys the scene's objects (not those kept with DontDestroyOnLoad).</summary>
+        /// <summary>Destroys the scene's objects.</summary>
         internal static void UnloadScene()
         {
             foreach (GameObject go in LiveGameObjects())
             {
-                if (!go.destroyed && go.transform.parent == null && !go.dontDestroyOnLoad) DestroyNow(go);
+                if (!go.destroyed && go.transform.parent == null) DestroyNow(go);
             }
             pendingDestroys.Clear();
         }

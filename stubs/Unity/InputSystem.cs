@@ -9,48 +9,45 @@ namespace UnityEngine.InputSystem.Controls
         public abstract TValue ReadValue();
     }
 
+    /// <summary>An axis of a device the host never moves (the mouse, the absent gamepad): it reads 0.</summary>
     public class AxisControl : InputControl<float>
     {
-        internal float value;
-        public override float ReadValue() => value;
+        public override float ReadValue() => 0f;
     }
 
     public class ButtonControl : AxisControl
     {
         internal bool held;
-        private bool pressEvent, releaseEvent, pressedNow, releasedNow, heldNow;
+        private bool pressEvent, pressedNow, heldNow;
 
         public bool isPressed => heldNow;
         public bool wasPressedThisFrame => pressedNow;
-        public bool wasReleasedThisFrame => releasedNow;
         public override float ReadValue() => heldNow ? 1f : 0f;
 
         internal void Set(bool down)
         {
             if (down == held) return;
             held = down;
-            if (down) pressEvent = true; else releaseEvent = true;
+            if (down) pressEvent = true;
         }
 
         internal void Sample()
         {
             pressedNow = pressEvent;
-            releasedNow = releaseEvent;
             heldNow = held;
-            pressEvent = releaseEvent = false;
+            pressEvent = false;
         }
     }
 
     public class KeyControl : ButtonControl
     {
-        public Key keyCode { get; internal set; }
     }
 
     public class Vector2Control : InputControl<Vector2>
     {
         public AxisControl x { get; } = new AxisControl();
         public AxisControl y { get; } = new AxisControl();
-        public override Vector2 ReadValue() => new Vector2(x.value, y.value);
+        public override Vector2 ReadValue() => new Vector2(x.ReadValue(), y.ReadValue());
     }
 
     public class DpadControl : Vector2Control
@@ -85,7 +82,7 @@ namespace UnityEngine.InputSystem
 
         private Keyboard()
         {
-            foreach (Key key in Enum.GetValues(typeof(Key))) keys[key] = new KeyControl { keyCode = key };
+            foreach (Key key in Enum.GetValues(typeof(Key))) keys[key] = new KeyControl();
         }
 
         public KeyControl this[Key key] => keys[key];

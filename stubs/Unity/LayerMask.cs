@@ -42,23 +42,6 @@ namespace UnityEngine
             return -1;
         }
 
-        public static string LayerToName(int layer) =>
-            layer >= 0 && layer < 32 ? names[layer] ?? string.Empty : string.Empty;
-
-        public static int GetMask(params string[] layerNames)
-        {
-            int mask = 0;
-            if (layerNames == null)
-                return 0;
-            foreach (string n in layerNames)
-            {
-                int layer = NameToLayer(n);
-                if (layer != -1)
-                    mask |= 1 << layer;
-            }
-            return mask;
-        }
-
         public override string ToString() => m_Mask.ToString();
     }
 }

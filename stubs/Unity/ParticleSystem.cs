@@ -32,7 +32,6 @@ namespace UnityEngine
             }
 
             public float constant { get => m_ConstantMax; set => m_ConstantMin = m_ConstantMax = value; }
-            public float constantMin { get => m_ConstantMin; set => m_ConstantMin = value; }
             public float constantMax { get => m_ConstantMax; set => m_ConstantMax = value; }
 
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);

@@ -264,20 +264,6 @@ namespace UnityEngine
         public bool useDepth;
         public LayerMask layerMask;
 
-        /// <summary>Turns off every filter (triggers included) and returns the filter.</summary>
-        public ContactFilter2D NoFilter()
-        {
-            this = default;
-            useTriggers = true;
-            return this;
-        }
-
-        public void SetLayerMask(LayerMask layerMask)
-        {
-            this.layerMask = layerMask;
-            useLayerMask = true;
-        }
-
         internal bool Accepts(Collider2D c) =>
             (useTriggers || !c.isTrigger) && (!useLayerMask || (layerMask.value & (1 << c.gameObject.layer)) != 0);
     }
@@ -329,7 +315,6 @@ namespace UnityEngine
         private readonly Vector2 m_PointB;
         private readonly Vector2 m_Normal;
         private readonly float m_Distance;
-        private readonly bool m_IsValid;
 
         internal ColliderDistance2D(Vector2 pointA, Vector2 pointB, Vector2 normal, float distance)
         {
@@ -337,7 +322,6 @@ namespace UnityEngine
             m_PointB = pointB;
             m_Normal = normal;
             m_Distance = distance;
-            m_IsValid = true;
         }
 
         public Vector2 pointA => m_PointA;
@@ -345,7 +329,6 @@ namespace UnityEngine
         public Vector2 normal => m_Normal;
         public float distance => m_Distance;
         public bool isOverlapped => m_Distance < 0f;
-        public bool isValid => m_IsValid;
     }
 
     /// <summary>What OnCollision*2D receives: collider is the other one, otherCollider the receiver's own.</summary>

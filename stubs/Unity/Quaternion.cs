@@ -137,23 +137,6 @@ namespace UnityEngine
         }
 
         // Rotation that turns direction 'from' onto direction 'to' (used for Transform.right and similar).
-        public static Quaternion FromToRotation(Vector3 from, Vector3 to)
-        {
-            Vector3 a = from.normalized;
-            Vector3 b = to.normalized;
-            if (a.sqrMagnitude == 0f || b.sqrMagnitude == 0f)
-                return identity;
-            float dot = Vector3.Dot(a, b);
-            if (dot < -0.999999f)
-            {
-                Vector3 axis = Vector3.Cross(Vector3.right, a);
-                if (axis.sqrMagnitude < 1e-6f)
-                    axis = Vector3.Cross(Vector3.up, a);
-                return AngleAxis(180f, axis);
-            }
-            Vector3 c = Vector3.Cross(a, b);
-            return Normalized(new Quaternion(c.x, c.y, c.z, 1f + dot));
-        }
 
         private static Quaternion Normalized(Quaternion q)
         {

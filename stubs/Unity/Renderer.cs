@@ -115,12 +115,6 @@ namespace UnityEngine
             set => m_SortingLayerID = value;
         }
 
-        public string sortingLayerName
-        {
-            get => SortingLayer.IDToName(m_SortingLayerID);
-            set => m_SortingLayerID = SortingLayer.NameToID(value);
-        }
-
         public bool receiveShadows
         {
             get => m_ReceiveShadows;

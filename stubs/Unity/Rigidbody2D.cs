@@ -78,12 +78,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isKinematic
-        {
-            get => m_BodyType == RigidbodyType2D.Kinematic;
-            set => bodyType = value ? RigidbodyType2D.Kinematic : RigidbodyType2D.Dynamic;
-        }
-
         /// <summary>When false the body and its colliders are out of the simulation: no moves, queries or contacts.</summary>
         public bool simulated
         {

@@ -9,7 +9,6 @@ namespace UnityEngine.SceneManagement
     {
         public string name { get; internal set; }
         public int buildIndex { get; internal set; }
-        public bool IsValid() => buildIndex >= 0;
     }
 
     public static class SceneManager
@@ -26,8 +25,6 @@ namespace UnityEngine.SceneManagement
             active = new Scene { name = string.Empty, buildIndex = -1 };
             pendingIndex = -1;
         }
-
-        public static int sceneCountInBuildSettings => buildSettings.Count;
 
         public static Scene GetActiveScene() => active;
 

@@ -16,7 +16,6 @@ namespace UnityEngine
         public static float deltaTime => inFixedStep ? fixedDeltaTime : frameDelta;
         public static float unscaledDeltaTime => unscaledFrameDelta;
         public static float unscaledTime => (float)unscaledClock;
-        public static float fixedTime => (float)fixedClock;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeSinceLevelLoad => (float)(scaledTime - levelLoadTime);
         public static int frameCount { get; private set; }

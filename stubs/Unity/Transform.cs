@@ -51,8 +51,6 @@ namespace UnityEngine
             return current;
         }
 
-        public int GetSiblingIndex() => parentTransform == null ? 0 : parentTransform.children.IndexOf(this);
-
         public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
@@ -88,12 +86,6 @@ namespace UnityEngine
         public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = value; }
 
         public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
-
-        public Vector3 localEulerAngles
-        {
-            get => m_LocalRotation.eulerAngles;
-            set => m_LocalRotation = Quaternion.Euler(value.x, value.y, value.z);
-        }
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -145,15 +137,11 @@ namespace UnityEngine
             set => rotation = Quaternion.Euler(0f, 0f, Mathf.Atan2(-value.x, value.y) * Mathf.Rad2Deg);
         }
 
-        public Vector3 forward => rotation * new Vector3(0f, 0f, 1f);
-
         public void SetPositionAndRotation(Vector3 p, Quaternion r)
         {
             position = p;
             rotation = r;
         }
-
-        public void Translate(Vector3 translation) => position += rotation * translation;
 
         public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(xAngle, yAngle, zAngle, Space.Self);
 
@@ -169,8 +157,6 @@ namespace UnityEngine
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint(p);
 
         public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-
-        public Vector3 TransformDirection(Vector3 v) => rotation * v;
 
         internal Transform ReplaceWith(Transform replacement)
         {
