@@ -1,4 +1,5 @@
 using TopDown.Combat;
+using TopDown.Core;
 using TopDown.Enemies;
 using TopDown.Progression;
 using TopDown.UI;
@@ -28,9 +29,10 @@ namespace Host
         {
             GameObject prefab = Body("Turret", 0.4f, soul);
             prefab.GetComponent<EnemyHealth>().Set("maxHealth", 1);
-            prefab.AddComponent<EnemyTurretShooter>()
+            EnemyTurretShooter turret = prefab.AddComponent<EnemyTurretShooter>()
                 .Set("projectilePrefab", EnemyShurikenPrefab())
                 .Set("projectileHitLayers", Mask(PlayerLayer));
+            ArenaEffects.ShurikenFinisher(prefab, turret);
             prefab.AddComponent<OverheadHealthBar>();
             return prefab;
         }
@@ -41,6 +43,8 @@ namespace Host
             GameObject prefab = Body("Ghost Shooter", 0.3f, soul);
             SpriteRenderer ghost = AddSprite(Child(prefab, "Hover Visual", new Vector3(0f, 0.35f, 0f)), "Ghost", 11);
             prefab.GetComponent<EnemyHealth>().Set("maxHealth", 2).Set("damageFlashRenderer", ghost);
+            prefab.GetComponent<SamuraiSliceDeathEffect>().Set("targetRenderer", ghost);
+            prefab.GetComponent<YSortRenderer2D>().Set("targetRenderer", ghost).Set("shadowRenderer", prefab.GetComponent<SpriteRenderer>());
             prefab.AddComponent<EnemyObstacleAvoidance2D>().Set("obstacleLayers", Mask(ObstacleLayer));
             prefab.AddComponent<EnemyGhostShooter>()
                 .Set("hoverVisual", ghost.transform)

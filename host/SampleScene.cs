@@ -29,7 +29,7 @@ namespace Host
             GameObject spawner = new GameObject("Wave Spawner");
             spawner.AddComponent<WaveSpawner>()
                 .Set("enemyPool", Pool((Enemies.Chaser(soul), 1, 1f), (Enemies.Swordsman(soul), 2, 0.8f), (Enemies.Turret(soul), 3, 0.5f),
-                    (Enemies.GhostShooter(soul), 4, 0.7f), (Enemies.ShadowDuelist(soul, squad: true), 5, 0.6f)))
+                    (Enemies.GhostShooter(soul), 4, 0.7f), (ArenaEffects.AttachedVfx(Enemies.ShadowDuelist(soul, squad: true)), 5, 0.6f)))
                 .Set("minibossPrefab", ArenaEffects.AttachedVfx(Enemies.AshenRonin(soul)))
                 .Set("shadowDuelistPrefab", ArenaEffects.AttachedVfx(Enemies.ShadowDuelist(soul, squad: false)))
                 .Set("bossPrefab", ArenaEffects.PaletteVariant(ArenaEffects.AttachedVfx(Enemies.ShadowBoss(soul)), 0f))
