@@ -1,7 +1,6 @@
 // Stand-in for the Unity engine: the Animator, and the controller data (parameters, states, trigger clips with events) that the host builds in code.
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using UnityEngine.StandIn;
 
 namespace UnityEngine
@@ -205,16 +204,9 @@ namespace UnityEngine
         [NonSerialized] private int stateRun;
 
         public Animator() => animators.Add(this);
-#pragma warning disable CA2255 // the stand-in joins the player loop when its assembly loads
-        [ModuleInitializer]
-        internal static void JoinPlayerLoop()
-        {
-            Engine.AnimationStep += StepAll;
-            Engine.ResetStep += animators.Clear;
-        }
-#pragma warning restore CA2255
+        internal static void ClearAll() => animators.Clear();
 
-        private static void StepAll()
+        internal static void StepAll()
         {
             float deltaTime = Time.deltaTime;
             foreach (Animator a in animators.ToArray())

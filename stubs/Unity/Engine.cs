@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 
 namespace UnityEngine.StandIn
 {
@@ -25,10 +24,6 @@ namespace UnityEngine.StandIn
         private static int loadingDepth;
         private static double fixedAccumulator;
 
-        /// <summary>Engine parts that run in the player loop (physics, animation, rendering).</summary>
-        internal static event Action PhysicsStep;
-        internal static event Action AnimationStep;
-        internal static event Action ResetStep;
 
         /// <summary>Forgets every object and restores the clock, as a fresh start of the player does.</summary>
         public static void Reset()
@@ -46,7 +41,10 @@ namespace UnityEngine.StandIn
             InputSystem.InputState.Reset();
             TMPro.TMP_Text.Clear();
             TMPro.TMP_Settings.fallbackFontAssets.Clear();
-            ResetStep?.Invoke();
+            Physics2D.Clear();
+            Animator.ClearAll();
+            Renderer.ResetDefaultMaterial();
+            RenderTexture.ResetActive();
         }
 
         /// <summary>Runs frames for the given seconds of unscaled time.</summary>
@@ -70,13 +68,13 @@ namespace UnityEngine.StandIn
                 fixedAccumulator -= Time.fixedDeltaTime;
                 Time.BeginFixedStep();
                 foreach (MonoBehaviour b in Running()) Send(b, "FixedUpdate", null);
-                PhysicsStep?.Invoke();
+                Physics2D.Step();
                 Coroutines.ResumeAfterFixedUpdate();
                 Time.EndFixedStep();
             }
             foreach (MonoBehaviour b in Running()) Send(b, "Update", null);
             Coroutines.ResumeAfterUpdate();
-            AnimationStep?.Invoke();
+            Animator.StepAll();
             foreach (MonoBehaviour b in Running()) Send(b, "LateUpdate", null);
             ProcessDestroys();
             TMPro.TMP_Text.RenderAll();

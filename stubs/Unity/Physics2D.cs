@@ -1,7 +1,6 @@
 // Stand-in for the Unity engine: Physics2D queries, the physics step with trigger/collision messages, and the query result types.
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using UnityEngine.StandIn;
 
 namespace UnityEngine
@@ -21,15 +20,6 @@ namespace UnityEngine
         internal static readonly List<Rigidbody2D> bodies = new List<Rigidbody2D>();
         private static readonly HashSet<(int, int)> ignoredPairs = new HashSet<(int, int)>();
         private static List<Contact> contacts = new List<Contact>();
-
-#pragma warning disable CA2255 // The stand-in engine hooks its physics into the player loop when the assembly loads.
-        [ModuleInitializer]
-        internal static void HookIntoPlayerLoop()
-        {
-            Engine.PhysicsStep += Step;
-            Engine.ResetStep += Clear;
-        }
-#pragma warning restore CA2255
 
         // ---- queries ----
 
@@ -127,7 +117,7 @@ namespace UnityEngine
 
         private static bool IsGone(Object o) => ReferenceEquals(o, null) || o.destroyed || (o is Component c && (ReferenceEquals(c.gameObject, null) || c.gameObject.destroyed));
 
-        private static void Clear()
+        internal static void Clear()
         {
             colliders.Clear();
             bodies.Clear();
@@ -159,7 +149,7 @@ namespace UnityEngine
             internal bool trigger;
         }
 
-        private static void Step()
+        internal static void Step()
         {
             Purge();
             float deltaTime = Time.fixedDeltaTime;

@@ -1,7 +1,6 @@
 // Stand-in for the Unity engine: renderers (Renderer, SpriteRenderer, LineRenderer) and sorting layers; they keep their values, nothing is drawn.
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using UnityEngine.Rendering;
 using UnityEngine.StandIn;
 
@@ -57,10 +56,7 @@ namespace UnityEngine
         [SerializeField] private ShadowCastingMode m_CastShadows = ShadowCastingMode.On;
         [NonSerialized] private bool materialIsInstance;
         [NonSerialized] private MaterialPropertyBlock propertyBlock;
-#pragma warning disable CA2255 // the stand-in joins Engine.Reset when its assembly loads
-        [ModuleInitializer]
-        internal static void JoinReset() => Engine.ResetStep += () => defaultSpriteMaterial = null;
-#pragma warning restore CA2255
+        internal static void ResetDefaultMaterial() => defaultSpriteMaterial = null;
 
         /// <summary>The shared "Sprites-Default" material that new SpriteRenderers start with, as in Unity.</summary>
         internal static Material DefaultSpriteMaterial =>

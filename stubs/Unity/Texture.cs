@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine: textures with real pixels (Texture, Texture2D, RenderTexture) and Graphics.Blit; nothing is drawn.
 using System;
-using System.Runtime.CompilerServices;
 using UnityEngine.StandIn;
 
 namespace UnityEngine
@@ -200,10 +199,7 @@ namespace UnityEngine
 
         /// <summary>Nothing is pooled in the stand-in.</summary>
         public static void ReleaseTemporary(RenderTexture temp) { }
-#pragma warning disable CA2255 // the stand-in joins Engine.Reset when its assembly loads
-        [ModuleInitializer]
-        internal static void JoinReset() => Engine.ResetStep += () => activeTexture = null;
-#pragma warning restore CA2255
+        internal static void ResetActive() => activeTexture = null;
     }
 
     public static class Graphics
