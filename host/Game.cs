@@ -61,12 +61,16 @@ namespace Host
                     return true;
                 }
             }
-            if (Array.Exists(keys, k => Array.IndexOf(lastKeys, k) >= 0))
+            if (lastKeys.Length > 0 && keys.Length > 0)
             {
-                Engine.RunFrame(); // the game sees the key let go before it is pressed again
+                Engine.RunFrame(); // the game sees the last line's keys let go before the next ones go down
             }
-            foreach (Key key in keys) Keyboard.current.SetKey(key, true);
-            Engine.Run(seconds);
+            for (int i = 0; i < keys.Length; i++)
+            {
+                if (i > 0) Engine.RunFrame(); // in the order written, one frame apart
+                Keyboard.current.SetKey(keys[i], true);
+            }
+            Engine.Run(seconds - Math.Max(0, keys.Length - 1) * Engine.FrameTime);
             foreach (Key key in keys) Keyboard.current.SetKey(key, false);
             lastKeys = keys;
             return !Application.quitRequested;

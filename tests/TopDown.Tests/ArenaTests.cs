@@ -96,7 +96,7 @@ namespace TopDown.Tests
         public void ShurikenFliesAlongTheAimHitsAnEnemyOnItsLayersOrExpires()
         {
             EnemyHealth chaser = PlaceChaser(new Vector2(3f, 0f));
-            Keyboard_Hold("RightArrow", () => session.Feed("0.05", "0.1 k"));
+            session.Feed("0.1 rightArrow k"); // aimed right while facing down
             ShurikenProjectile shuriken = Object.FindFirstObjectByType<ShurikenProjectile>();
             Assert.True(shuriken.transform.position.x > 0.5f && Mathf.Abs(shuriken.transform.position.y) < 0.01f);
             session.Feed("0.4");

@@ -98,7 +98,7 @@ namespace TopDown.Tests
             GameObject swordsman = Place(Pooled("Swordsman"), 2.6f, 0f);
             EnemyHealth health = swordsman.GetComponent<EnemyHealth>();
             Animator animator = swordsman.transform.Find("Visual").GetComponent<Animator>();
-            session.Feed("0.05 d");
+            session.Feed("0.04 d");
             float farthest = 0f;
             bool blocking = false;
             session.Feed("0.05 j");

@@ -26,7 +26,7 @@ namespace TopDown.Tests
         public void NavigationMovesTheSelectionAndPlayLoadsTheArena()
         {
             using var session = new Session();
-            session.Feed("0.3 s", "0.1 upArrow");
+            session.Feed("0.3", "0.1 s", "0.1 downArrow", "0.1 w", "0.1 upArrow"); // each move seen, none taken for a held repeat
             string shown = session.Feed("0.1 space");
             Assert.Contains("scene SampleScene", shown);
         }
