@@ -76,16 +76,28 @@ namespace Host
             return !Application.quitRequested;
         }
 
-        /// <summary>The stand-in renderer's picture: each active root object that shows a sprite, by name and position.</summary>
+        /// <summary>The stand-in renderer's picture: each active sprite that no ancestor's sprite holds, by its path from the root and position.</summary>
         public static void Look()
         {
             foreach (SpriteRenderer renderer in UnityEngine.Object.FindObjectsByType<SpriteRenderer>(FindObjectsSortMode.None))
             {
-                Transform root = renderer.transform.root;
-                if (root != renderer.transform || !renderer.enabled) continue;
-                Vector3 p = root.position;
-                Engine.Out.WriteLine(string.Format(CultureInfo.InvariantCulture, "look {0} ({1:0.00}, {2:0.00})", root.name, p.x, p.y));
+                if (!renderer.enabled || ShowsSprite(renderer.transform.parent)) continue;
+                string path = renderer.name;
+                for (Transform t = renderer.transform.parent; t != null; t = t.parent) path = t.name + "/" + path;
+                Vector3 p = renderer.transform.position;
+                Engine.Out.WriteLine(string.Format(CultureInfo.InvariantCulture, "look {0} ({1:0.00}, {2:0.00})", path, p.x, p.y));
             }
+        }
+
+        /// <summary>Whether the transform or one of its ancestors shows a sprite, into which a child's sprite folds.</summary>
+        private static bool ShowsSprite(Transform transform)
+        {
+            for (; transform != null; transform = transform.parent)
+            {
+                SpriteRenderer renderer = transform.GetComponent<SpriteRenderer>();
+                if (renderer != null && renderer.enabled) return true;
+            }
+            return false;
         }
 
         public static void Shutdown() => PlayerPrefs.Save();

@@ -38,6 +38,7 @@ namespace TopDown.Tests
             arena.Feed("0.05 j", "0.05");
             SpriteSheetVfx splat = All<SpriteSheetVfx>().Single();
             Assert.Equal("VfxPool", splat.transform.parent.name);
+            Assert.Contains($"look VfxPool/{splat.name} (", arena.Feed("look"));
             BloodGroundDecal[] first = All<BloodGroundDecal>();
             Assert.InRange(first.Length, 3, 5); // the stain and its spray of drops
             SpriteRenderer stain = first[0].GetComponent<SpriteRenderer>();

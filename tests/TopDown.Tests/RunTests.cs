@@ -126,6 +126,7 @@ namespace TopDown.Tests
                     .Set("bossSpawnTimeSeconds", 70f);
             });
             Assert.Contains("ui Objective Text: Boss: 01:10", shown);
+            Assert.Contains("look Arena Objectives/Seal West/Rune Pillar Anchor/Seal West Rune Pillar (-6.00, 4.35)", session.Feed("look"));
             var objectives = Object.FindFirstObjectByType<ArenaObjectiveController>();
             ArenaSealObjective west = objectives.GetComponentsInChildren<ArenaSealObjective>()[0];
             ArenaSealObjective east = objectives.GetComponentsInChildren<ArenaSealObjective>()[1];
