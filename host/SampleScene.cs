@@ -28,6 +28,7 @@ namespace Host
             SoulPickup soul = Enemies.SoulPrefab();
             GameObject spawner = new GameObject("Wave Spawner");
             spawner.AddComponent<WaveSpawner>()
+                .Set("spawnMode", Enum.Parse(typeof(WaveSpawner).GetNestedType("SpawnMode", BindingFlags.NonPublic), "TimedArena"))
                 .Set("enemyPool", Pool((Enemies.Chaser(soul), 1, 1f), (Enemies.Swordsman(soul), 2, 0.8f), (Enemies.Turret(soul), 3, 0.5f),
                     (Enemies.GhostShooter(soul), 4, 0.7f), (ArenaEffects.AttachedVfx(Enemies.ShadowDuelist(soul, squad: true)), 5, 0.6f)))
                 .Set("minibossPrefab", ArenaEffects.AttachedVfx(Enemies.AshenRonin(soul)))

@@ -25,7 +25,7 @@ namespace TopDown.Tests
             var cleared = new List<(int Wave, float Time)>();
             string shown = Play(session, spawner =>
             {
-                Stationary(spawner).Set("bossSpawnTimeSeconds", 15f);
+                Stationary(spawner).Set("spawnMode", SpawnMode("Waves")).Set("bossSpawnTimeSeconds", 15f);
                 spawner.WaveCleared += wave => cleared.Add((wave, Time.time));
                 Object.FindFirstObjectByType<UpgradeRewardController>().Set("rewardEveryNWaves", 2);
             });
@@ -73,7 +73,7 @@ namespace TopDown.Tests
         public void TimedArenaFollowsItsStagesBurstsAndCapsBringsTheMinibossesAtTheirTimesAndCompletes()
         {
             using var session = new Session();
-            Play(session, spawner => Stationary(spawner).Set("spawnMode", TimedArena));
+            Play(session, spawner => Stationary(spawner));
             PlayerObject.GetComponent<OneHitHealth>().BeginTemporaryInvulnerability(600f); // the minibosses fight
             WaveSpawner arena = Spawner;
             Assert.Single(Enemies); // one enemy a burst in the first minute, every 2 s
@@ -95,6 +95,7 @@ namespace TopDown.Tests
             Assert.False(arena.HasActiveMiniboss);
             RunUntil(() => arena.HasActiveMiniboss);
             Assert.Equal(90f, arena.ArenaElapsedSeconds, 0.02f);
+            Assert.Contains("ui Boss Name: Ashen Ronin", session.Feed("0.05"));
             Assert.Equal(25, Enemies.Length);
             Kill(normal);
             session.Feed("20");
@@ -119,13 +120,8 @@ namespace TopDown.Tests
         public void SealsChargeInTheirZoneDrainOutsideFillThePillarInStepsRefillLivesAndTheCompleteObjectivesStopTheSpawner()
         {
             using var session = new Session();
-            string shown = Play(session, spawner =>
-            {
-                Stationary(spawner).Set("spawnMode", TimedArena)
-                    .Set("arenaDurationSeconds", 60f)
-                    .Set("bossSpawnTimeSeconds", 70f);
-            });
-            Assert.Contains("ui Objective Text: Boss: 01:10", shown);
+            string shown = Play(session, spawner => Stationary(spawner));
+            Assert.Contains("ui Objective Text: Boss: 05:00", shown);
             Assert.Contains("look Arena Objectives/Seal West/Rune Pillar Anchor/Seal West Rune Pillar (-6.00, 4.35)", session.Feed("look"));
             var objectives = Object.FindFirstObjectByType<ArenaObjectiveController>();
             ArenaSealObjective west = objectives.GetComponentsInChildren<ArenaSealObjective>()[0];
@@ -134,7 +130,7 @@ namespace TopDown.Tests
             health.TakeHit();
 
             session.Feed("1 a", "0.5 w", "5"); // into the west seal's zone at (-6, 3)
-            Assert.Contains("ui Objective Text: Boss: 01:04", session.Output);
+            Assert.Contains("ui Objective Text: Boss: 04:54", session.Output);
             Assert.InRange(west.Progress, 0.25f, 0.27f); // 20 s to charge
             Assert.Equal(2f / 6f, PillarFill(west), 4);
             session.Feed("3");
@@ -149,16 +145,17 @@ namespace TopDown.Tests
             RunUntil(() => west.Complete, 20f);
             Assert.Contains("ui Lives Text: Vidas: 3/3", session.Output.Substring(mark));
             Assert.Equal(1f, PillarFill(west));
+            health.BeginTemporaryInvulnerability(600f); // the minibosses come at 90 s and 135 s
             session.Feed("2 d", "1 s");
             RunUntil(() => east.Complete, 25f);
             Assert.False(objectives.AllObjectivesComplete);
 
             mark = session.Output.Length;
-            RunUntil(() => objectives.AllObjectivesComplete, 20f); // and the 60 s survival
+            RunUntil(() => objectives.AllObjectivesComplete, 150f); // and the 180 s survival
             Assert.Contains("ui Objective Text: \n", session.Output.Substring(mark));
             session.Feed("15");
             Assert.False(Spawner.HasActiveBoss); // its clock stopped with the spawner
-            Assert.Equal(10f, Spawner.BossSpawnRemainingSeconds, 0.1f);
+            Assert.Equal(120f, Spawner.BossSpawnRemainingSeconds, 0.1f);
         }
 
         [Fact]
@@ -340,7 +337,7 @@ namespace TopDown.Tests
 
         // ---------------------------------------------------------------- helpers
 
-        private static readonly object TimedArena = Enum.Parse(typeof(WaveSpawner).GetNestedType("SpawnMode", BindingFlags.NonPublic), "TimedArena");
+        private static object SpawnMode(string name) => Enum.Parse(typeof(WaveSpawner).GetNestedType("SpawnMode", BindingFlags.NonPublic), name);
 
         private static WaveSpawner Spawner => Object.FindFirstObjectByType<WaveSpawner>();
 
