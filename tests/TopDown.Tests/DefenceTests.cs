@@ -146,7 +146,7 @@ namespace TopDown.Tests
         }
 
         [Fact]
-        public void ParryingTheSwordsmansOpenHitboxKnocksItBackLeavesItVulnerableAndRiposteWounds()
+        public void ParryingTheSwordsmansBladeOpenOrAboutToOpenKnocksItBackLeavesItVulnerableAndRiposteWounds()
         {
             player.GetComponent<PlayerUpgrades>().Apply(UpgradeType.ParryRiposte, 1f);
             GameObject swordsman = arena.Place(arena.PoolPrefab(1), new Vector2(1.6f, 0f));
@@ -159,6 +159,15 @@ namespace TopDown.Tests
             Assert.True(swordsman.GetComponent<EnemySwordsmanDuelist>().IsVulnerable);
             Assert.True(Vector2.Distance(swordsman.transform.position, player.transform.position) > distance);
             Assert.True(swordsmanHealth.CurrentHealth < swordsmanHealth.MaxHealth);
+            Assert.Equal(3, health.CurrentLives);
+
+            int wounded = swordsmanHealth.CurrentHealth; // pressed before the blade opens: its trigger meets the perfect window
+            Animator animator = swordsman.GetComponentInChildren<Animator>();
+            Assert.True(arena.RunUntil(() => animator.GetCurrentAnimatorStateInfo(0).IsName("Attack") || animator.GetCurrentAnimatorStateInfo(0).IsName("AttackB"), 6f));
+            Assert.False(melee.CanWeaponClash);
+            Press(Key.L);
+            arena.Feed("0.2");
+            Assert.True(swordsmanHealth.CurrentHealth < wounded);
             Assert.Equal(3, health.CurrentLives);
         }
 

@@ -157,6 +157,7 @@ namespace TopDown.Enemies
 
                 Parry(direction);
                 parry.ApplySuccessfulParryKnockback(transform.position);
+                parry.TryRiposte(attackCollider, parry.transform.position);
                 return;
             }
 

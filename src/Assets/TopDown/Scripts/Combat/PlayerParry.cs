@@ -248,7 +248,7 @@ namespace TopDown.Combat
         /// If the player has riposte enabled, damages the attacker that was just parried.
         /// The attacker is identified by resolving the parried attack's collider to its owning EnemyHealth.
         /// </summary>
-        private void TryRiposte(Collider2D parriedAttackCollider, Vector2 origin)
+        public void TryRiposte(Collider2D parriedAttackCollider, Vector2 origin)
         {
             if (riposteDamage <= 0 || parriedAttackCollider == null)
                 return;
