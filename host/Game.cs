@@ -14,14 +14,14 @@ namespace Host
     {
         public static readonly Assembly Scripts = typeof(TopDown.UI.MainMenuController).Assembly;
 
-        private static Key[] lastKeys = new Key[0];
+        private static bool lastLineHeldKeys;
 
         /// <summary>Starts play as Unity does: fresh statics, the load hooks, then scene 0.</summary>
         public static void Boot(string prefsPath, TextWriter output)
         {
             Engine.Out = output;
             Engine.Reset();
-            lastKeys = new Key[0];
+            lastLineHeldKeys = false;
             UnityEngine.Random.InitState(UnityEngine.Random.DefaultSeed);
             PlayerPrefs.FilePath = prefsPath;
             Engine.ReloadStatics(Scripts);
@@ -61,7 +61,7 @@ namespace Host
                     return true;
                 }
             }
-            if (lastKeys.Length > 0 && keys.Length > 0)
+            if (lastLineHeldKeys && keys.Length > 0)
             {
                 Engine.RunFrame(); // the game sees the last line's keys let go before the next ones go down
             }
@@ -72,7 +72,7 @@ namespace Host
             }
             Engine.Run(seconds - Math.Max(0, keys.Length - 1) * Engine.FrameTime);
             foreach (Key key in keys) Keyboard.current.SetKey(key, false);
-            lastKeys = keys;
+            lastLineHeldKeys = keys.Length > 0;
             return !Application.quitRequested;
         }
 

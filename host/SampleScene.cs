@@ -28,7 +28,7 @@ namespace Host
             SoulPickup soul = Enemies.SoulPrefab();
             GameObject spawner = new GameObject("Wave Spawner");
             spawner.AddComponent<WaveSpawner>()
-                .Set("spawnMode", Enum.Parse(typeof(WaveSpawner).GetNestedType("SpawnMode", BindingFlags.NonPublic), "TimedArena"))
+                .Set("spawnMode", SpawnMode("TimedArena"))
                 .Set("enemyPool", Pool((Enemies.Chaser(soul), 1, 1f), (Enemies.Swordsman(soul), 2, 0.8f), (Enemies.Turret(soul), 3, 0.5f),
                     (Enemies.GhostShooter(soul), 4, 0.7f), (ArenaEffects.AttachedVfx(Enemies.ShadowDuelist(soul, squad: true)), 5, 0.6f)))
                 .Set("minibossPrefab", ArenaEffects.AttachedVfx(Enemies.AshenRonin(soul)))
@@ -49,6 +49,9 @@ namespace Host
             camera.orthographicSize = 6f;
             return camera;
         }
+
+        /// <summary>A value of the spawner's private SpawnMode enum (Waves, TimedArena).</summary>
+        public static object SpawnMode(string name) => Enum.Parse(typeof(WaveSpawner).GetNestedType("SpawnMode", BindingFlags.NonPublic), name);
 
         /// <summary>The spawner's weighted pool: (prefab, unlock wave, weight) entries of its private EnemySpawnDefinition type.</summary>
         public static Array Pool(params (GameObject prefab, int unlockWave, float weight)[] entries)

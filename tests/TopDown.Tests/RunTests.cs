@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using Host;
 using TMPro;
 using TopDown.Core;
@@ -25,7 +24,7 @@ namespace TopDown.Tests
             var cleared = new List<(int Wave, float Time)>();
             string shown = Play(session, spawner =>
             {
-                Stationary(spawner).Set("spawnMode", SpawnMode("Waves")).Set("bossSpawnTimeSeconds", 15f);
+                Stationary(spawner).Set("spawnMode", SampleScene.SpawnMode("Waves")).Set("bossSpawnTimeSeconds", 15f);
                 spawner.WaveCleared += wave => cleared.Add((wave, Time.time));
                 Object.FindFirstObjectByType<UpgradeRewardController>().Set("rewardEveryNWaves", 2);
             });
@@ -336,8 +335,6 @@ namespace TopDown.Tests
         }
 
         // ---------------------------------------------------------------- helpers
-
-        private static object SpawnMode(string name) => Enum.Parse(typeof(WaveSpawner).GetNestedType("SpawnMode", BindingFlags.NonPublic), name);
 
         private static WaveSpawner Spawner => Object.FindFirstObjectByType<WaveSpawner>();
 
