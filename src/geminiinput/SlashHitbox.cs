@@ -406,7 +406,7 @@ namespace TopDown.Combat
             var parryDirection = ((Vector2)other.transform.position - (Vector2)transform.position).normalized;
             if (Mathf.Approximately(parryDirection.sqrMagnitude, 0f))
             {
-                parryDirection = -slashDirection;
+                parryDirection = slashDirection;
             }
 
             Parry(parryDirection);

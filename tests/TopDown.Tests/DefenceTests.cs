@@ -100,6 +100,23 @@ namespace TopDown.Tests
         }
 
         [Fact]
+        public void InMikiriModeOnlyADodgeTowardTheAttackerCountersAHit()
+        {
+            PlayerDodgeCounter counter = player.GetComponent<PlayerDodgeCounter>().Set("requireDodgeTowardAttack", true);
+            Chaser(new Vector2(1.5f, 0f));
+            Press(Key.Space); // facing down: the roll goes past the chaser's side
+            health.TakeHit(Vector2.left);
+            Assert.False(counter.IsCountering);
+            Assert.Equal(2, health.CurrentLives);
+
+            arena.Feed("1", "0.02 d");
+            Press(Key.Space);
+            health.TakeHit(Vector2.left);
+            Assert.True(counter.IsCountering);
+            Assert.Equal(2, health.CurrentLives);
+        }
+
+        [Fact]
         public void GhostScanCountersAnEnemySlashPassingTheRoll()
         {
             GameObject duelist = arena.Place(arena.SpawnerPrefab("shadowDuelistPrefab"), new Vector2(1.2f, 0f));

@@ -291,6 +291,15 @@ namespace TopDown.Tests
             ShurikenProjectile thrown = null;
             Frames(2f, () => thrown ??= Object.FindFirstObjectByType<ShurikenProjectile>());
             Assert.NotNull(thrown);
+            Object.Destroy(thrower);
+            session.Feed("1.5");
+
+            GameObject parrier = Place(prefab, 4f, 0f);
+            parrier.GetComponent<EnemyShadowDuelist>().Set("reactiveParryChance", 1f);
+            Engine.RunFrame();
+            parrier.GetComponent<EnemyHealth>().ApplyCounterDamage(5); // phase 2
+            session.Feed("0.02 d", "0.05 k");
+            Assert.True(Until(1f, () => Object.FindFirstObjectByType<ShurikenProjectile>()?.GetComponent<Rigidbody2D>().linearVelocity.x < 0f)); // parried back
         }
 
         [Fact]

@@ -106,11 +106,13 @@ namespace TopDown.Combat
             {
                 SpawnImpactVfx(other);
                 EmitFeedback();
+                return;
             }
             else if (TryParryWithShadowDuelist(other))
             {
                 SpawnImpactVfx(other);
                 EmitFeedback();
+                return;
             }
             else if (other.TryGetComponent(out IDamageable damageable))
             {

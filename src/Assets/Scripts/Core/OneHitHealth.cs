@@ -159,6 +159,7 @@ namespace TopDown.Core
             if (hitMode != HitMode.Lives)
             {
                 hitMode = HitMode.Lives;
+                maxLives = 1;
                 currentLives = Mathf.Max(currentLives, 1);
             }
 
@@ -344,6 +345,7 @@ namespace TopDown.Core
             if (damageFlashCoroutine != null)
             {
                 StopCoroutine(damageFlashCoroutine);
+                RestoreDamageFlashColor();
             }
 
             damageFlashCoroutine = StartCoroutine(DamageFlashRoutine());

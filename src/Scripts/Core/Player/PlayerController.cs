@@ -130,6 +130,10 @@ namespace TopDown.Core
                 lockedFacingDirection = direction.normalized;
                 facingDirection = lockedFacingDirection;
             }
+            else if (facingLockCount == 1)
+            {
+                lockedFacingDirection = facingDirection;
+            }
         }
 
         public void PopFacingLock()

@@ -260,6 +260,12 @@ namespace TopDown.Combat
                 return false;
             }
 
+            // Mikiri mode: only counter when you dodge INTO the attack.
+            if (requireDodgeTowardAttack && !IsDodgingTowardAttack(targetTransform))
+            {
+                return false;
+            }
+
             BeginCounter(targetTransform, targetDamageable, hitDirection);
             return true;
         }
