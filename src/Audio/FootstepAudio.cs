@@ -107,7 +107,7 @@ namespace TopDown.Audio
             if (distanceAccumulator < stepDistance)
                 return;
 
-            distanceAccumulator -= stepDistance;
+            distanceAccumulator %= stepDistance;
             PlayStep();
         }
 

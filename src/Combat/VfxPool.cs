@@ -53,7 +53,7 @@ namespace TopDown.Combat
             Transform t = handle.transform;
             t.SetParent(EnsureRoot(), false);
             t.SetPositionAndRotation(position, rotation);
-            t.localScale = Vector3.one;
+            t.localScale = prefab.transform.localScale;
             handle.gameObject.SetActive(true);
             return handle.gameObject;
         }

@@ -100,6 +100,32 @@ namespace TopDown.Tests
         }
 
         [Fact]
+        public void WitchTimeHoldsThroughOtherHitStopsAndASecondCounterInItEasesOnFromTheSlowedScale()
+        {
+            player.GetComponent<PlayerUpgrades>().Apply(UpgradeType.SlowMoMaster, 4f);
+            PlayerDodgeCounter counter = player.GetComponent<PlayerDodgeCounter>();
+            Chaser(new Vector2(1.5f, 0f));
+            Press(Key.Space);
+            health.TakeHit(Vector2.left);
+            arena.RunUntil(() => false, 0.1f);
+            Assert.Equal(0.3f, Time.timeScale); // eased in: the hold
+            var hitStop = new CombatImpactFeedback.Request(0.05f, 0.1f, 0.1f, 0.05f);
+            CombatImpactFeedback.Raise(hitStop); // two hits land in it, one right after the other
+            CombatImpactFeedback.Raise(hitStop);
+            arena.RunUntil(() => false, 0.3f);
+            Assert.Equal(0.3f, Time.timeScale);
+
+            Assert.True(arena.RunUntil(() => !counter.IsCountering && !health.IsInvulnerable, 4f));
+            Chaser(new Vector2(1.5f, 0f));
+            Press(Key.Space);
+            health.TakeHit(Vector2.left);
+            Assert.True(counter.IsCountering);
+            float highest = 0f;
+            arena.RunUntil(() => (highest = Mathf.Max(highest, Time.timeScale)) > 1f, 0.1f);
+            Assert.Equal(0.3f, highest, 3);
+        }
+
+        [Fact]
         public void InMikiriModeOnlyADodgeTowardTheAttackerCountersAHit()
         {
             PlayerDodgeCounter counter = player.GetComponent<PlayerDodgeCounter>().Set("requireDodgeTowardAttack", true);

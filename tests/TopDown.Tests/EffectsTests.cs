@@ -96,6 +96,40 @@ namespace TopDown.Tests
         }
 
         [Fact]
+        public void StraightCutsKeepTheBodysPivotAndTheHalvesOfAFlippedBodyPartOutward()
+        {
+            foreach (Vector2 cut in new[] { Vector2.down, Vector2.right }) // left from right, then bottom from top
+            {
+                EnemyHealth chaser = Chaser(new Vector2(3f, 0f));
+                SpriteRenderer body = chaser.GetComponent<SpriteRenderer>();
+                body.sprite = Sprite.Create(body.sprite.texture, body.sprite.rect, Vector2.zero, body.sprite.pixelsPerUnit); // pivot at a corner
+                body.flipX = true; // facing left
+                Vector3 at = body.transform.position;
+                Assert.True(chaser.GetComponent<SamuraiSliceDeathEffect>().TryPlay(cut));
+                SpriteRenderer[] halves = All<SamuraiSlicePieceMotion>().Select(half => half.GetComponent<SpriteRenderer>())
+                    .OrderBy(half => half.sprite.rect.x + half.sprite.rect.y).ToArray();
+                Assert.All(halves, half => Assert.Equal(Vector2.zero, half.sprite.rect.position + half.sprite.pivot));
+                arena.Feed("0.4");
+                if (cut == Vector2.down) Assert.True(halves[0].transform.position.x > at.x && halves[1].transform.position.x < at.x); // the texture's left half is drawn on the right
+                Object.Destroy(chaser.gameObject);
+                arena.Feed("0.6");
+            }
+        }
+
+        [Fact]
+        public void APooledEffectKeepsItsPrefabScaleAndASideOnEffectMirrorsUprightToTheLeft()
+        {
+            var bloodOnHit = (RandomOneShotVfx)SerializedFields.Get(player.GetComponent<OneHitHealth>(), "bloodOnHit");
+            GameObject splat = ((GameObject[])SerializedFields.Get(bloodOnHit, "variants"))[0];
+            splat.transform.localScale = new Vector3(2f, 2f, 1f);
+            Assert.Equal(splat.transform.localScale, VfxPool.Spawn(splat, Vector3.zero, Quaternion.identity).transform.localScale);
+
+            var dust = new RandomOneShotVfx().Set("variants", new[] { splat }).Set("alignToDirection", true).Set("mirrorHorizontallyForLeft", true);
+            GameObject puff = dust.Play(Vector3.zero, Vector2.left);
+            Assert.Equal((0f, -1f), (puff.transform.eulerAngles.z, puff.transform.localScale.x));
+        }
+
+        [Fact]
         public void AHitThatDoesNotKillNeitherCutsNorFinishesAndUnreadableOrStraightCutsStillSplitTheSprite()
         {
             arena.Feed("0.1 d", "0.2");
@@ -224,6 +258,9 @@ namespace TopDown.Tests
             body.enabled = false;
             arena.Feed("0.05");
             Assert.False(outline.enabled);
+            Object.Destroy(player.GetComponent<OccludedOutline>()); // removing the component removes the outline
+            arena.Feed("0.05");
+            Assert.Null(player.transform.Find("Occlusion Outline"));
         }
 
         [Fact]

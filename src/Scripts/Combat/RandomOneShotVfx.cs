@@ -88,7 +88,7 @@ namespace TopDown.Combat
                 float angle = Mathf.Atan2(direction.y, direction.x) * Mathf.Rad2Deg;
                 rotation = Quaternion.Euler(0f, 0f, angle);
             }
-            else if (randomizeRotation)
+            else if (randomizeRotation && !alignToDirection)
             {
                 rotation = Quaternion.Euler(0f, 0f, UnityEngine.Random.Range(0f, 360f));
             }

@@ -96,6 +96,10 @@ namespace TopDown.Combat
             bool useBurn = burnAway && burnMaterialTemplate != null;
 
             GetPieceOffsets(selectedSplitAxis, out Vector2 selectedFirstOffset, out Vector2 selectedSecondOffset);
+            // The pieces are drawn flipped like the body, so their offsets flip with it.
+            Vector2 flipSigns = new Vector2(targetRenderer.flipX ? -1f : 1f, targetRenderer.flipY ? -1f : 1f);
+            selectedFirstOffset = Vector2.Scale(selectedFirstOffset, flipSigns);
+            selectedSecondOffset = Vector2.Scale(selectedSecondOffset, flipSigns);
 
             SpawnPiece("Slice_First", firstSprite, firstTexture, selectedFirstOffset, firstPieceRotationDegrees, useBurn);
             SpawnPiece("Slice_Second", secondSprite, secondTexture, selectedSecondOffset, secondPieceRotationDegrees, useBurn);
@@ -246,10 +250,10 @@ namespace TopDown.Combat
             Rect rightRect = new Rect(sourceRect.x + leftWidth, sourceRect.y, rightWidth, sourceRect.height);
 
             Vector2 leftPivot = new Vector2(
-                Mathf.Clamp01(sourceSprite.pivot.x / leftWidth),
+                sourceSprite.pivot.x / leftWidth,
                 Mathf.Clamp01(sourceSprite.pivot.y / sourceRect.height));
             Vector2 rightPivot = new Vector2(
-                Mathf.Clamp01((sourceSprite.pivot.x - leftWidth) / rightWidth),
+                (sourceSprite.pivot.x - leftWidth) / rightWidth,
                 Mathf.Clamp01(sourceSprite.pivot.y / sourceRect.height));
 
             leftSprite = CreatePieceSprite(sourceSprite, leftRect, leftPivot);
@@ -279,10 +283,10 @@ namespace TopDown.Combat
 
             Vector2 bottomPivot = new Vector2(
                 Mathf.Clamp01(sourceSprite.pivot.x / sourceRect.width),
-                Mathf.Clamp01(sourceSprite.pivot.y / bottomHeight));
+                sourceSprite.pivot.y / bottomHeight);
             Vector2 topPivot = new Vector2(
                 Mathf.Clamp01(sourceSprite.pivot.x / sourceRect.width),
-                Mathf.Clamp01((sourceSprite.pivot.y - bottomHeight) / topHeight));
+                (sourceSprite.pivot.y - bottomHeight) / topHeight);
 
             bottomSprite = CreatePieceSprite(sourceSprite, bottomRect, bottomPivot);
             topSprite = CreatePieceSprite(sourceSprite, topRect, topPivot);

@@ -210,7 +210,10 @@ namespace TopDown.Core
             if (feedbackRoutine != null)
             {
                 StopCoroutine(feedbackRoutine);
-                RestoreTimeScale();
+                if (!slowMoActive)
+                {
+                    RestoreTimeScale();
+                }
                 RestoreCameraPosition();
             }
 
@@ -285,7 +288,7 @@ namespace TopDown.Core
             slowMoActive = true;
 
             float target = Mathf.Clamp(request.TimeScale, minimumHitStopTimeScale, 1f);
-            yield return RampTimeScale(1f, target, request.EaseInDuration);
+            yield return RampTimeScale(Time.timeScale, target, request.EaseInDuration);
 
             ApplyTimeScale(target);
             float hold = Mathf.Max(0f, request.HoldDuration);

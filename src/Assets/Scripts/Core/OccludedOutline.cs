@@ -66,6 +66,12 @@ namespace TopDown.Core
                 Destroy(outlineMaterial);
                 outlineMaterial = null;
             }
+
+            if (outlineRenderer != null)
+            {
+                Destroy(outlineRenderer.gameObject);
+                outlineRenderer = null;
+            }
         }
 
         private void ApplyBodyStencilMaterial()

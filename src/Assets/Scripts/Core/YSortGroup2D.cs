@@ -84,7 +84,9 @@ namespace TopDown.Core
             // Keep the authoring draw order between child sprites.
             System.Collections.Generic.List<SpriteRenderer> ordered =
                 new System.Collections.Generic.List<SpriteRenderer>(all);
-            ordered.Sort((a, b) => EffectiveKey(a).CompareTo(EffectiveKey(b)));
+            ordered.Sort((a, b) => EffectiveKey(a) != EffectiveKey(b)
+                ? EffectiveKey(a).CompareTo(EffectiveKey(b))
+                : System.Array.IndexOf(all, a).CompareTo(System.Array.IndexOf(all, b)));
             sortedRenderers = ordered.ToArray();
 
             relativeOrders = new int[sortedRenderers.Length];
