@@ -117,6 +117,13 @@ namespace TopDown.Tests
             swordsman.transform.position = player.transform.position + new Vector3(1.6f, 0f, 0f);
             session.Feed("0.05 j", "0.3");
             Assert.Equal(2, health.CurrentHealth);
+            Object.Destroy(swordsman);
+
+            var rested = Place(Pooled("Swordsman"), 1.6f, 1f).GetComponent<EnemySwordsmanDuelist>(); // off the player's row: no swing yet
+            Engine.RunFrame();
+            rested.transform.position = player.transform.position + new Vector3(1.6f, 0f, 0f);
+            rested.TakeHit(); // hit as it comes into line, its cooldown long over: it blocks and only then swings
+            Frames(0.15f, () => Assert.Null(SerializedFields.Get(rested, "attackRoutine")));
         }
 
         [Fact]
@@ -283,6 +290,10 @@ namespace TopDown.Tests
             health.TakeHit(Vector2.left);
             Assert.Equal(7, health.CurrentHealth);
             Assert.True(stance.GetComponent<Animator>().GetCurrentAnimatorStateInfo(0).IsName("Parry"));
+            stance.GetComponent<EnemyShadowDuelist>().StaggerFromCounter(Vector2.right); // a counter cuts the stance short
+            session.Feed("0.4");
+            health.TakeHit(Vector2.left);
+            Assert.Equal(6, health.CurrentHealth);
             Object.Destroy(stance);
 
             GameObject thrower = Place(prefab, 5f, 0f);
@@ -348,6 +359,14 @@ namespace TopDown.Tests
             Object.Destroy(lunge);
             parry.Set("isPerfectWindowActive", false);
             lives.BeginTemporaryInvulnerability(30f);
+            session.Feed("1");
+
+            GameObject staggered = Boss(1, 2.5f);
+            Assert.True(Until(1.5f, () => Object.FindFirstObjectByType<EnemyUnblockableHitbox>() != null));
+            staggered.GetComponent<EnemyShadowDuelist>().StaggerFromCounter(Vector2.right); // a counter during the dash
+            session.Feed("2");
+            Assert.Null(Object.FindFirstObjectByType<EnemyUnblockableHitbox>());
+            Object.Destroy(staggered);
 
             foreach ((int special, float distance) in new[] { (2, 3f), (4, 1f), (8, 4f) })
             {

@@ -291,6 +291,8 @@ namespace TopDown.Enemies
         private bool hasClaimedSquadEngagement;
         private bool isParryWindowActive;
         private bool didReactiveParryThisFrame;
+        private EnemyUnblockableHitbox currentUnblockableHitbox;
+        private Coroutine slashFallbackRoutine;
         private float crippleSpeedMultiplier = 1f;
         private int squadFormationRingIndex;
         private int moveXHash;
@@ -1007,14 +1009,14 @@ namespace TopDown.Enemies
             attackVariant = 1 - attackVariant;
             SetAnimatorInteger(attackVariantHash, attackVariant);
             TriggerAnimator(attackTriggerHash);
-            Coroutine fallbackRoutine = StartCoroutine(FallbackSlashHitboxRoutine());
+            slashFallbackRoutine = StartCoroutine(FallbackSlashHitboxRoutine());
             float dashDistance = forceLongDash ? slashDashDistance * 1.8f : slashDashDistance;
             yield return MoveOverTime(lastAttackDirection, dashDistance, slashDashDuration);
             yield return new WaitForSeconds(postSlashRecovery);
 
-            if (fallbackRoutine != null)
+            if (slashFallbackRoutine != null)
             {
-                StopCoroutine(fallbackRoutine);
+                StopCoroutine(slashFallbackRoutine);
             }
 
             StopAndCleanupHitbox();
@@ -1101,6 +1103,7 @@ namespace TopDown.Enemies
             }
 
             StopAndCleanupHitbox();
+            CleanupUnblockableHitbox(currentUnblockableHitbox);
             EndIaidoPassThrough();
             StopTellPulse();
             specialAttackAfterImage?.SetEmitting(false);
@@ -1110,6 +1113,8 @@ namespace TopDown.Enemies
             {
                 StopCoroutine(actionRoutine);
                 actionRoutine = null;
+                isParryWindowActive = false;
+                didReactiveParryThisFrame = false;
             }
 
             isBusy = false;
@@ -1706,6 +1711,7 @@ namespace TopDown.Enemies
             Quaternion rotation = Quaternion.Euler(0f, 0f, Mathf.Atan2(attackDirection.y, attackDirection.x) * Mathf.Rad2Deg);
             EnemyUnblockableHitbox hitbox = Instantiate(perilousLungeHitboxPrefab, spawnPosition, rotation);
             hitbox.BeginWindow(playerLayers, attackDirection);
+            currentUnblockableHitbox = hitbox;
             return hitbox;
         }
 
@@ -2376,6 +2382,12 @@ namespace TopDown.Enemies
                 Destroy(currentHitbox.gameObject);
                 currentHitbox = null;
             }
+
+            if (slashFallbackRoutine != null)
+            {
+                StopCoroutine(slashFallbackRoutine);
+                slashFallbackRoutine = null;
+            }
         }
 
         private void StopAllRoutinesAndHitboxes()
@@ -2402,6 +2414,7 @@ namespace TopDown.Enemies
             }
 
             StopAndCleanupHitbox();
+            CleanupUnblockableHitbox(currentUnblockableHitbox);
             EndIaidoPassThrough();
             StopTellPulse();
             isBusy = false;

@@ -107,6 +107,7 @@ namespace TopDown.Progression
         private int confirmedIndex = -1;
         private bool isShowing;
         private float stickReArmTime;
+        private Vector2 lastMousePosition;
         private float baseFixedDeltaTime = 0.02f;
 
         private class CardView
@@ -409,10 +410,14 @@ namespace TopDown.Progression
             if (mouse != null)
             {
                 Vector2 mousePosition = mouse.position.ReadValue();
+                // A resting cursor leaves the keyboard or pad selection alone.
+                bool mouseUsed = mousePosition != lastMousePosition || mouse.leftButton.wasPressedThisFrame;
+                lastMousePosition = mousePosition;
 
                 for (int i = 0; i < cardViews.Count; i++)
                 {
-                    if (cardViews[i].rect != null
+                    if (mouseUsed
+                        && cardViews[i].rect != null
                         && RectTransformUtility.RectangleContainsScreenPoint(cardViews[i].rect, mousePosition))
                     {
                         selectedIndex = i;

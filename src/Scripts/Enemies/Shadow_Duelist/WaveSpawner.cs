@@ -47,7 +47,7 @@ namespace TopDown.Spawning
                     return false;
                 }
 
-                return waveSpawnCounts.TryGetValue(Id, out int spawned) && spawned >= maxSpawnsPerWave;
+                return (waveSpawnCounts.TryGetValue(Id, out int spawned) ? spawned : 0) >= maxSpawnsPerWave;
             }
         }
 

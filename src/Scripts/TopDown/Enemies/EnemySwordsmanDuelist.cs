@@ -467,7 +467,7 @@ namespace TopDown.Enemies
 
         private void TryStartAttack()
         {
-            if (attackRoutine != null || duelState == DuelState.Vulnerable || targetTransform == null)
+            if (attackRoutine != null || blockRoutine != null || duelState == DuelState.Vulnerable || targetTransform == null)
             {
                 return;
             }

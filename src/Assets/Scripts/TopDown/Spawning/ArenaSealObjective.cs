@@ -62,6 +62,16 @@ namespace TopDown.Spawning
         private void OnDestroy()
         {
             StopChargingLoopVfx(immediate: true);
+
+            if (outline != null)
+            {
+                Destroy(outline.sharedMaterial);
+            }
+
+            if (progressOutline != null)
+            {
+                Destroy(progressOutline.sharedMaterial);
+            }
         }
 
         public bool Contains(Vector3 worldPosition)

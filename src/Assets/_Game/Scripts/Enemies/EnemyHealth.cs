@@ -263,6 +263,11 @@ namespace TopDown.Enemies
             if (damageFlashRoutine != null)
             {
                 StopCoroutine(damageFlashRoutine);
+
+                if (hasDamageFlashOriginalColor)
+                {
+                    damageFlashRenderer.color = damageFlashOriginalColor;
+                }
             }
 
             damageFlashRoutine = StartCoroutine(DamageFlashRoutine());

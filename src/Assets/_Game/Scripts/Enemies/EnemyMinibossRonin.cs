@@ -179,6 +179,7 @@ namespace TopDown.Enemies
                     3 => phaseThreeColor,
                     _ => phaseOneColor
                 };
+                dashWindupBaseColor = visualRenderer.color;
             }
 
             if (duelist != null)
