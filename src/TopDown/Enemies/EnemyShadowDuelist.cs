@@ -1014,11 +1014,6 @@ namespace TopDown.Enemies
             yield return MoveOverTime(lastAttackDirection, dashDistance, slashDashDuration);
             yield return new WaitForSeconds(postSlashRecovery);
 
-            if (slashFallbackRoutine != null)
-            {
-                StopCoroutine(slashFallbackRoutine);
-            }
-
             StopAndCleanupHitbox();
             actionRoutine = null;
             isBusy = false;
