@@ -356,8 +356,8 @@ namespace TopDown.Combat
 
                 RememberHitRoot(other.transform.root);
 
-                var hasSliceEffect = GetSamuraiSliceEffect(other);
-                var willHitKillTarget = hasSliceEffect != null && WillHitKillTarget(damageable);
+                var sliceEffect = GetSamuraiSliceEffect(other);
+                var willHitKillTarget = sliceEffect != null && WillHitKillTarget(damageable);
 
                 if (damageable is OneHitHealth oneHitHealth)
                 {
@@ -374,7 +374,7 @@ namespace TopDown.Combat
 
                 if (willHitKillTarget)
                 {
-                    hasSliceEffect.TryPlay(slashDirection);
+                    sliceEffect.TryPlay(slashDirection);
                 }
 
                 SpawnImpactVfx(hitPoint);
