@@ -323,8 +323,8 @@ namespace TopDown.Combat
                 crosshairTransform.gameObject.SetActive(shouldShowCrosshair);
             }
 
-            bool visibilityChanged = !wasVisible && shouldShowCrosshair;
-            UpdateCrosshairTransform(crosshairDirection, visibilityChanged);
+            bool becameVisible = !wasVisible && shouldShowCrosshair;
+            UpdateCrosshairTransform(crosshairDirection, becameVisible);
             UpdateAimGuide(crosshairDirection, hasAimInput || !hideAimGuideWithoutAim);
         }
 
