@@ -127,11 +127,11 @@ namespace TopDown.Combat
                 }
 
                 float angleRad = angle * Mathf.Deg2Rad;
-                Vector3 droplerOffset = new Vector3(Mathf.Cos(angleRad) * distance, Mathf.Sin(angleRad) * distance, 0f);
+                Vector3 dropletOffset = new Vector3(Mathf.Cos(angleRad) * distance, Mathf.Sin(angleRad) * distance, 0f);
 
                 // Slight side scatter so the line of drops is not perfectly straight.
                 float sideScatter = UnityEngine.Random.Range(-1f, 1f) * distance * 0.25f;
-                droplerOffset += new Vector3(-Mathf.Sin(angleRad), Mathf.Cos(angleRad), 0f) * sideScatter;
+                dropletOffset += new Vector3(-Mathf.Sin(angleRad), Mathf.Cos(angleRad), 0f) * sideScatter;
 
                 float depth = (distance - minDistance) / distanceSpan;
 
@@ -147,7 +147,7 @@ namespace TopDown.Combat
                     ? depth * request.DropletMaxStaggerSeconds * UnityEngine.Random.Range(0.6f, 1f)
                     : 0f;
 
-                SpawnSingle(request, request.Position + droplerOffset, dropletScale, appearDelay);
+                SpawnSingle(request, request.Position + dropletOffset, dropletScale, appearDelay);
             }
         }
 
