@@ -459,13 +459,11 @@ namespace TopDown.Combat
 
         private static Texture2D CreateRuntimeTexture(Texture sourceTexture, int width, int height)
         {
-            Texture2D texture = new Texture2D(width, height, TextureFormat.RGBA32, false)
+            return new Texture2D(width, height, TextureFormat.RGBA32, false)
             {
                 filterMode = sourceTexture.filterMode,
                 wrapMode = TextureWrapMode.Clamp
             };
-
-            return texture;
         }
 
         private static Sprite CreatePieceSprite(Texture2D texture, Sprite sourceSprite, int width, int height, Vector2 pivot)

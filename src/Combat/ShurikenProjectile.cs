@@ -330,9 +330,7 @@ namespace TopDown.Combat
 
         private static bool WillHitKillTarget(IDamageable damageable)
         {
-            IDamageable resolvedDamageable = damageable;
-
-            return resolvedDamageable switch
+            return damageable switch
             {
                 OneHitHealth oneHitHealth => !oneHitHealth.IsDead,
                 EnemySwordsmanDuelist swordsman => swordsman.IsVulnerable,
