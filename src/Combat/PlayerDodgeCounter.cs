@@ -592,7 +592,7 @@ namespace TopDown.Combat
             var direction = (Vector2)damageableTransform.position - body.position;
             direction = direction.sqrMagnitude > 0.0001f ? direction.normalized : Vector2.down;
 
-            if (damageable as EnemyHealth is EnemyHealth enemyHealth)
+            if (damageable is EnemyHealth enemyHealth)
             {
                 if (enemyHealth.TryGetComponent(out EnemyShadowDuelist shadow))
                 {
