@@ -105,18 +105,18 @@ namespace TopDown.Loc
         /// translation if the arguments don't fit the format.</summary>
         public static string Format(string key, params object[] args)
         {
-            string base_ = Get(key);
+            string translation = Get(key);
             if (args == null || args.Length == 0)
             {
-                return base_;
+                return translation;
             }
             try
             {
-                return string.Format(CultureInfo.InvariantCulture, base_, args);
+                return string.Format(CultureInfo.InvariantCulture, translation, args);
             }
             catch (FormatException)
             {
-                return base_;
+                return translation;
             }
         }
 
