@@ -320,7 +320,7 @@ namespace TopDown.UI
             // keyboard letter input — snap to whatever key was pressed
             if (kb != null)
             {
-                for (int i = 0; i < 26; i++)
+                for (int i = 0; i < Alphabet.Length; i++)
                 {
                     var key = GetAlphaKey(i);
                     if (key != null && kb[key.Value].wasPressedThisFrame)
