@@ -290,7 +290,7 @@ namespace TopDown.Enemies
         private Vector2 squadFormationSlotDirection = Vector2.zero;
         private bool hasClaimedSquadEngagement;
         private bool isParryWindowActive;
-        private bool didReactiveParryThisFrame;
+        private bool isReactiveParrying;
         private EnemyUnblockableHitbox currentUnblockableHitbox;
         private Coroutine slashFallbackRoutine;
         private float crippleSpeedMultiplier = 1f;
@@ -844,7 +844,7 @@ namespace TopDown.Enemies
                 return false;
             }
 
-            didReactiveParryThisFrame = true;
+            isReactiveParrying = true;
             incomingHitbox.Parry(slashDirection);
             if (actionRoutine != null)
             {
@@ -866,7 +866,7 @@ namespace TopDown.Enemies
                 return false;
             }
 
-            didReactiveParryThisFrame = true;
+            isReactiveParrying = true;
             projectile.Deflect(GetDirectionToTarget(), playerLayers);
             if (actionRoutine != null)
             {
@@ -918,7 +918,7 @@ namespace TopDown.Enemies
                 return false;
             }
 
-            if (didReactiveParryThisFrame)
+            if (isReactiveParrying)
             {
                 return false;
             }
@@ -958,7 +958,7 @@ namespace TopDown.Enemies
                 return false;
             }
 
-            if (didReactiveParryThisFrame)
+            if (isReactiveParrying)
             {
                 return false;
             }
@@ -982,7 +982,7 @@ namespace TopDown.Enemies
             yield return new WaitForSeconds(Mathf.Max(0.01f, reactiveParryRecovery));
             isParryWindowActive = false;
             ExtendParryDamageBlock(parryDamageBlockGrace);
-            didReactiveParryThisFrame = false;
+            isReactiveParrying = false;
             actionRoutine = null;
             isBusy = false;
         }
@@ -1109,7 +1109,7 @@ namespace TopDown.Enemies
                 StopCoroutine(actionRoutine);
                 actionRoutine = null;
                 isParryWindowActive = false;
-                didReactiveParryThisFrame = false;
+                isReactiveParrying = false;
             }
 
             isBusy = false;
@@ -2415,7 +2415,7 @@ namespace TopDown.Enemies
             isBusy = false;
             isParryWindowActive = false;
             parryDamageBlockUntil = 0f;
-            didReactiveParryThisFrame = false;
+            isReactiveParrying = false;
         }
 
         private void TriggerAnimator(int triggerHash)
