@@ -692,20 +692,20 @@ namespace TopDown.Enemies
                 return Vector2.zero;
             }
 
-            Vector2 toTarget = targetTransform != null
+            Vector2 fromTarget = targetTransform != null
                 ? formationPoint - (Vector2)targetTransform.position
                 : squadFormationSlotDirection;
 
-            if (Mathf.Approximately(toTarget.sqrMagnitude, 0f))
+            if (Mathf.Approximately(fromTarget.sqrMagnitude, 0f))
             {
-                toTarget = squadFormationSlotDirection;
+                fromTarget = squadFormationSlotDirection;
             }
 
-            toTarget = Mathf.Approximately(toTarget.sqrMagnitude, 0f)
+            fromTarget = Mathf.Approximately(fromTarget.sqrMagnitude, 0f)
                 ? Vector2.right
-                : toTarget.normalized;
+                : fromTarget.normalized;
 
-            Vector2 radialAxis = toTarget;
+            Vector2 radialAxis = fromTarget;
             Vector2 tangentialAxis = new Vector2(-radialAxis.y, radialAxis.x);
             float cycle = Time.time * formationJitterSpeed + formationJitterPhase;
 
