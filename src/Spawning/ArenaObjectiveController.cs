@@ -226,8 +226,7 @@ namespace TopDown.Spawning
                     : string.Empty;
             }
 
-            float remaining = waveSpawner.BossSpawnRemainingSeconds;
-            return $"Boss: {FormatTime(remaining)}";
+            return $"Boss: {FormatTime(waveSpawner.BossSpawnRemainingSeconds)}";
         }
 
         private int GetSealCount()
