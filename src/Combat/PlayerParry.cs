@@ -95,7 +95,7 @@ namespace TopDown.Combat
             if (actionGate == null)
                 TryGetComponent(out actionGate);
 
-            ConfigureProjectileFilter();
+            ConfigureContactFilters();
         }
 
         private void OnEnable()
@@ -125,7 +125,7 @@ namespace TopDown.Combat
 
         private void OnValidate()
         {
-            ConfigureProjectileFilter();
+            ConfigureContactFilters();
         }
 
         private void OnParryStarted(InputAction.CallbackContext context)
@@ -300,7 +300,7 @@ namespace TopDown.Combat
                     screenFlashColor));
         }
 
-        private void ConfigureProjectileFilter()
+        private void ConfigureContactFilters()
         {
             projectileContactFilter = new ContactFilter2D
             {
