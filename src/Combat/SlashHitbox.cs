@@ -482,9 +482,9 @@ namespace TopDown.Combat
             return true;
         }
 
-        private bool TryResolveRegisteredWeaponClash(Transform preferredOpponentRoot, Vector2 hitPoint)
+        private bool TryResolveRegisteredWeaponClash(Transform opponentRoot, Vector2 hitPoint)
         {
-            if (!WeaponClashGuard.TryFindOpponent(this, preferredOpponentRoot, registeredClashSearchDistance, out var otherAttack))
+            if (!WeaponClashGuard.TryFindOpponent(this, opponentRoot, registeredClashSearchDistance, out var otherAttack))
             {
                 return false;
             }

@@ -37,7 +37,7 @@ namespace TopDown.Combat
         /// </summary>
         public static bool TryFindOpponent(
             IWeaponClashable source,
-            Transform preferredOpponentRoot,
+            Transform opponentRoot,
             float maxColliderDistance,
             out IWeaponClashable opponent)
         {
@@ -46,7 +46,7 @@ namespace TopDown.Combat
                 return false;
 
             Transform sourceRoot = NormalizeRoot(source.ClashRoot);
-            Transform opponentFilterRoot = NormalizeRoot(preferredOpponentRoot);
+            Transform opponentFilterRoot = NormalizeRoot(opponentRoot);
 
             for (int i = ActiveClashables.Count - 1; i >= 0; i--)
             {
