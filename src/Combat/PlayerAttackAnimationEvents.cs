@@ -34,7 +34,7 @@ namespace TopDown.Combat
         private float instanceLifetime = 0.3f;
 
         // Attack-swing dust, spawned along the attack direction from the dust
-        // spawn point. Gameplay/hitbox timing are untouched.
+        // spawn point.
         [Header("Attack Dust VFX")]
         [Tooltip("Random dust puff spawned when the player swings. Add several variants for variety.")]
         [SerializeField]

@@ -98,7 +98,7 @@ namespace TopDown.Combat
                 rotation *= Quaternion.Euler(0f, 0f, UnityEngine.Random.Range(-rotationJitterDegrees, rotationJitterDegrees));
             }
 
-            // The X axis now genuinely points along travel (left, in the mirrored case).
+            // The X axis points along travel (left, in the mirrored case).
             firedDirection = rotation * (mirror ? Vector3.left : Vector3.right);
 
             bool isSpriteSheet = prefab.GetComponent<SpriteSheetVfx>() != null;
