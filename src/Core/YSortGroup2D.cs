@@ -81,12 +81,9 @@ namespace TopDown.Core
 
             SpriteRenderer[] all = GetComponentsInChildren<SpriteRenderer>(includeInactiveRenderers);
 
-            // Keep the authoring draw order between child sprites.
+            // Keep the authoring draw order between child sprites (OrderBy is stable).
             System.Collections.Generic.List<SpriteRenderer> ordered =
-                new System.Collections.Generic.List<SpriteRenderer>(all);
-            ordered.Sort((a, b) => EffectiveKey(a) != EffectiveKey(b)
-                ? EffectiveKey(a).CompareTo(EffectiveKey(b))
-                : System.Array.IndexOf(all, a).CompareTo(System.Array.IndexOf(all, b)));
+                new System.Collections.Generic.List<SpriteRenderer>(System.Linq.Enumerable.OrderBy(all, EffectiveKey));
             sortedRenderers = ordered.ToArray();
 
             relativeOrders = new int[sortedRenderers.Length];
